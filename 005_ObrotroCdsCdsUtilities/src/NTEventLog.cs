@@ -276,7 +276,7 @@ namespace Obrotro.Cds.CdsUtilities
             {
                 // The original ID is reported without its severity bits, so it can be matched
                 // against EventId directly.
-                Log.TraceErr("An error has occured while tracing error to event log. "
+                CdsUtilities.Log.TraceErr("An error has occured while tracing error to event log. "
                                 + "Exception {0} of type {1}. Original event id {2}, EventLog type {3}",
                             e.Message,
                             e.GetType(),
