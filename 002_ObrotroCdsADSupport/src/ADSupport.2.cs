@@ -111,8 +111,6 @@ namespace Obrotro.Cds.ADSupport
 
     public delegate void CreateFarmProgressCallback(ProgressAction action, string context);
 
-    public delegate void NotifyUnauthorizedUser(string userSid, string userName, string machineIP);
-
     // interface for ad queries used in farm creation
     public interface IADSupportProvider : System.IDisposable
     {
