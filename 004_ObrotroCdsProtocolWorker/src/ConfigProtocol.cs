@@ -31,7 +31,9 @@ namespace Obrotro.Cds.Protocol.Worker
     public enum ErrorType
     {
         [EnumMember]
-        InvalidArgument
+        InvalidArgument,
+        [EnumMember]
+        Unknown
     }
 
     /// <summary>

@@ -7,12 +7,10 @@ using System.ServiceModel.Dispatcher;
 using System.Threading;
 using System.Xml.Serialization;
 using System.IO;
-using Obrotro.Cds.Specification;
 using Obrotro.Cds.CdsUtilities;
 using Obrotro.Cds.ADSupport;
 using System.Security.Principal;
 using System.Text;
-using Obrotro.Cds.CdsUtilities.RetryLogic;
 using System.Net;
 using System.Collections.Generic;
 using Obrotro.Cds.CdsUtilities.EventLogManagement;
@@ -20,7 +18,7 @@ using Obrotro.Cds.CdsController.DynamicDataStore;
 using System.Collections.ObjectModel;
 using System.Security.AccessControl;
 using System.Globalization;
-using Obrotro.Cds.Stack.Common;
+using Obrotro.Cds.StackCommon;
 using System.Configuration;
 using Microsoft.Win32;
 
@@ -151,7 +149,7 @@ namespace Obrotro.Cds.WorkstationAgent
             catch (Exception e)
             {
                 Log.TraceErr("Exception while starting worker agent. Worker agent will now stop. Exception: {0}", e);
-                NTEventLog.LogError(NTEventLog.EventId.WORKER_STARTUP_ERROR, e.Message, e.GetType());
+                NTEventLog.LogError(NTEventLog.EventId.CdsEventWorkerAgentCannotStartException, e.Message, e.GetType());
                 throw;
             }
             Log.TraceEntryExit("AgentService() - exit");
@@ -250,7 +248,7 @@ namespace Obrotro.Cds.WorkstationAgent
                     Log.TraceErr("An exception has occured while attempting to start: {0}", ex);
                     // Any failure that escapes a stage tears everything back down to NotStarted,
                     // so the next pass starts again from directory or registry discovery.
-                    m_eventLogManager.DetectedWarning("AgentStartUpErrors", NTEventLog.EventId.WORKER_STARTUP_ERRORS_RETRY, expectedRetryInMinutes, ex.Message, ex.GetType());
+                    m_eventLogManager.DetectedWarning("AgentStartUpErrors", NTEventLog.EventId.CdsEventWorkerAgentStartupException, expectedRetryInMinutes, ex.Message, ex.GetType());
 
                     ClosedownService();
                 }
@@ -382,7 +380,7 @@ namespace Obrotro.Cds.WorkstationAgent
 
                     if (state != AgentServiceState.FoundBaseOUOrRegistryDetails)
                     {
-                        m_eventLogManager.DetectedWarning("OU", NTEventLog.EventId.CANT_FIND_AD_CONTROLLERS_RETRY, expectedRetryInMinutes);
+                        m_eventLogManager.DetectedWarning("OU", NTEventLog.EventId.CdsEventWorkerAgentBaseOUBlank, expectedRetryInMinutes);
                     }
                 }
                 else
@@ -401,18 +399,18 @@ namespace Obrotro.Cds.WorkstationAgent
                         string ddcPath = workerStateCache.ADProvider.FindObjectDN(baseOU);
 
                         state = AgentServiceState.FoundBaseOUOrRegistryDetails;
-                        m_eventLogManager.DetectedInfo("OU", NTEventLog.EventId.FARM_FOUND_IN_AD, ddcPath, baseOU);
+                        m_eventLogManager.DetectedInfo("OU", NTEventLog.EventId.CdsEventWorkerAgentGoodOU, ddcPath, baseOU);
                     }
                     catch (ADSupportException exception)
                     {
-                        m_eventLogManager.DetectedWarning("OU", NTEventLog.EventId.CANT_FIND_BASEOU_SERVICE_RETRY, exception.Message, exception.GetType(), expectedRetryInMinutes);
+                        m_eventLogManager.DetectedWarning("OU", NTEventLog.EventId.CdsEventWorkerAgentBaseOUInvalid, exception.Message, exception.GetType(), expectedRetryInMinutes);
                     }
                 }
             }
             catch (Exception ex)
             {
                 Log.TraceErr("Error when trying to get OU Guid from the registry: {0}", ex);
-                m_eventLogManager.DetectedError("OU", NTEventLog.EventId.COULDNOT_GET_REGISTRY_SETTINGS_RETRY, ex.Message, ex.GetType(), expectedRetryInMinutes);
+                m_eventLogManager.DetectedError("OU", NTEventLog.EventId.CdsEventWorkerAgentFailedToGetBaseOUFromReg, ex.Message, ex.GetType(), expectedRetryInMinutes);
             }
 
             // if we've failed to find any DDC source, retry quickly (to try to avoid race conditions with configuration in image-based deployments).
@@ -452,7 +450,7 @@ namespace Obrotro.Cds.WorkstationAgent
 
                 //Log some information about the started service.
                 Log.TraceMsg("StartWorkerAgentThread: WCF services started");
-                m_eventLogManager.DetectedInfo("Wcf", NTEventLog.EventId.WORKSTATION_AGENT_SERVICES_PUBLISHED);
+                m_eventLogManager.DetectedInfo("Wcf", NTEventLog.EventId.CdsEventWorkerAgentGoodWcf);
 
                 // Only reached when every ServiceId has a host, because any failure jumps to the
                 // catch first.
@@ -461,7 +459,7 @@ namespace Obrotro.Cds.WorkstationAgent
             catch (Exception ex)
             {
                 Log.TraceErr("Exception starting WCF services: ({0})", ex);
-                m_eventLogManager.DetectedError("Wcf", NTEventLog.EventId.CANNOT_PUBLISH_SERVICES, ex.Message, ex.GetType());
+                m_eventLogManager.DetectedError("Wcf", NTEventLog.EventId.CdsEventWorkerAgentBadWcf, ex.Message, ex.GetType());
             }
         }
 
@@ -573,7 +571,7 @@ namespace Obrotro.Cds.WorkstationAgent
             Log.TraceEntryExit("AgentService.OnStart entered");
 
             NTEventLog.RegisterEventSource(AgentService.EventLogSource);
-            NTEventLog.LogInfo(NTEventLog.EventId.WORKER_STARTUP);
+            NTEventLog.LogInfo(NTEventLog.EventId.CdsEventWorkerAgentStarting);
 
             try
             {
@@ -614,7 +612,7 @@ namespace Obrotro.Cds.WorkstationAgent
                 // and stops before creating components or the startup thread.
                 if (!identity.User.Equals(NetworkServiceSid))
                 {
-                    m_eventLogManager.DetectedError("AgentStartUpErrors", NTEventLog.EventId.INCORRECT_WORKER_IDENTITY, identity.Name);
+                    m_eventLogManager.DetectedError("AgentStartUpErrors", NTEventLog.EventId.CdsEventWorkerAgentWrongUserAccount, identity.Name);
                     Stop();
                     return;
                 }
@@ -655,7 +653,7 @@ namespace Obrotro.Cds.WorkstationAgent
             {
                 Log.TraceErr("Exception while starting workstation agent service: {0}", ex);
                 // Log the error because this is a critical error
-                NTEventLog.LogError(NTEventLog.EventId.WORKER_STARTUP_ERROR, ex.Message, ex.GetType());
+                NTEventLog.LogError(NTEventLog.EventId.CdsEventWorkerAgentCannotStartException, ex.Message, ex.GetType());
 
                 throw;
             }
@@ -671,12 +669,12 @@ namespace Obrotro.Cds.WorkstationAgent
 
             if(string.IsNullOrEmpty(controllerSid))
             {
-                m_eventLogManager.DetectedWarning("UnauthorizedController", NTEventLog.EventId.REJECTED_SERVICE_REQUEST, inName, machineIP);
+                m_eventLogManager.DetectedWarning("UnauthorizedController", NTEventLog.EventId.CdsEventWorkerAgentUnauthorizedController, inName, machineIP);
             }
             else
             {
                 m_eventLogManager.DetectedWarning(EventLogGroup.PerControllerAuthorization(controllerSid), "UnauthorizedController",
-                    NTEventLog.EventId.REJECTED_SERVICE_REQUEST, inName, machineIP); 
+                    NTEventLog.EventId.CdsEventWorkerAgentUnauthorizedController, inName, machineIP); 
             }
         }
 
@@ -707,7 +705,7 @@ namespace Obrotro.Cds.WorkstationAgent
             Log.TraceEntryExit("AgentService.OnStop entered");
 
             // Assumes OnStart got as far as creating the event log manager.
-            m_eventLogManager.DetectedInfo("AgentStatus", NTEventLog.EventId.STOPPING);
+            m_eventLogManager.DetectedInfo("AgentStatus", NTEventLog.EventId.CdsEventWorkerAgentStopping);
 
             try
             {
@@ -718,7 +716,7 @@ namespace Obrotro.Cds.WorkstationAgent
                 Log.TraceMsg("Exception raised during stop: {0}", e);
             }
 
-            m_eventLogManager.DetectedInfo("AgentStatus", NTEventLog.EventId.SERVICE_STOPPED);
+            m_eventLogManager.DetectedInfo("AgentStatus", NTEventLog.EventId.CdsEventWorkerAgentStopped);
 
             Log.TraceEntryExit("AgentService.OnStop exit");
         }
@@ -913,7 +911,7 @@ namespace Obrotro.Cds.WorkstationAgent
                     // will suppress any raised
                     new SuppressRepeatedMessage(
                         EventComparisonCriteria.MessageLevel |
-                        EventComparisonCriteria.EventId, NTEventLog.EventId.WORKER_STARTUP_ERRORS_SUPPRESSED,
+                        EventComparisonCriteria.EventId, NTEventLog.EventId.CdsEventWorkerAgentFailedToInitializeAgain,
                         SuppressEventArg.Arg1));
             }
             else
@@ -962,9 +960,9 @@ namespace Obrotro.Cds.WorkstationAgent
                 new SuppressEventGroupAfterNOccurrence(
                     workerStateCache.ControllerAuthorizationTimeBasedSuppressConfig.SuppressThresholdCount,
                     workerStateCache.ControllerAuthorizationTimeBasedSuppressConfig.ThresholdWindowDuration,
-                    NTEventLog.EventId.SERVICE_REQUEST_UNAUTHORIZED,
+                    NTEventLog.EventId.CdsEventWorkerAgentThrottleUnauthorizedController,
                     workerStateCache.ControllerAuthorizationTimeBasedSuppressConfig.RemoveSuppressQuietDuration,
-                    NTEventLog.EventId.SERVICE_REQUEST_UNAUTHORIZED_REENABLED));
+                    NTEventLog.EventId.CdsEventWorkerAgentRemoveThrottleUnauthorizedController));
 
             if (workerStateCache.SuppressPerControllerAuthorizationMessages)
             {

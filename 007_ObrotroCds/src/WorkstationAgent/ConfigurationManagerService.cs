@@ -8,7 +8,6 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Principal;
 using System.Collections.Generic;
-using Obrotro.Cds.Diagnostics;
 using Obrotro.Cds.Protocol.Worker;
 using Obrotro.Cds.WorkstationAgent;
 using Obrotro.Portica.Sdk;
@@ -21,7 +20,7 @@ namespace Obrotro.Cds.WorkstationAgent
         /// <summary>
         /// Shared by every per-call instance. Initialize must run before the first Set that carries
         /// worker settings. Otherwise the null reference is caught by the general handler and Set
-        /// returns InvalidSetting.
+        /// returns InvalidFormat.
         /// </summary>
         static IWorkerStateCache workerStateCache;      
 
@@ -74,20 +73,20 @@ namespace Obrotro.Cds.WorkstationAgent
                     case ConfigurationError.ErrorReason.MergeFailure:
                     case ConfigurationError.ErrorReason.InvalidConfig:
                     case ConfigurationError.ErrorReason.InvalidFormat:
-                        result = Obrotro.Cds.Protocol.Worker.SetResult.InvalidSetting;
+                        result = Obrotro.Cds.Protocol.Worker.SetResult.InvalidFormat;
                         break;
 
                     case ConfigurationError.ErrorReason.NotActivated:
-                        result = Obrotro.Cds.Protocol.Worker.SetResult.InitializationError;
+                        result = Obrotro.Cds.Protocol.Worker.SetResult.Rejected;
                         break;
                 }
             }
             catch (Exception e)
             {
                 // Every other failure, including a null request, is reported to the caller as
-                // InvalidSetting, never as a thrown exception.
+                // InvalidFormat, never as a thrown exception.
                 Obrotro.Cds.CdsUtilities.Log.TraceErr("ConfigurationManagerService.Set Exception:{0}", e.ToString());
-                result = Obrotro.Cds.Protocol.Worker.SetResult.InvalidSetting;
+                result = Obrotro.Cds.Protocol.Worker.SetResult.InvalidFormat;
             }
             Obrotro.Cds.CdsUtilities.Log.TraceMsg("ConfigurationManagerService.Set exit return<{0}>", result);
             return result;

@@ -4,6 +4,7 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using Obrotro.Cds.Protocol.Controller;
 using Obrotro.Cds.Protocol.Worker;
+using EndpointReference = Obrotro.Cds.Protocol.Worker.EndpointReference;
 
 namespace Obrotro.Cds.WorkstationAgent
 {
@@ -155,7 +156,7 @@ namespace Obrotro.Cds.WorkstationAgent
         /// <param name="sessionProperties">Session properties sent from the controller</param>
         /// <returns>ProtocolConnectionDetails containg the port for mapping.</returns>
         [SuppressMessage("Microsoft.Design", "CA1006:DoNotNestGenericTypesInMemberSignatures")]
-        obrotro.cds.protocolstack.ProtocolConnectionDetails StartListening(
+        Obrotro.Cds.ProtocolStack.ProtocolConnectionDetails StartListening(
             string launchToken, TimeSpan timeout, IList<KeyValuePair<string, string>> sessionProperties);
 
         /// <summary>

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
-using Obrotro.Cds.Diagnostics;
 using Obrotro.Cds.Protocol.Worker;
+using EndpointReference = Obrotro.Cds.Protocol.Worker.EndpointReference;
 using Obrotro.Cds.Protocol.Controller;
 using System.Diagnostics.CodeAnalysis;
 

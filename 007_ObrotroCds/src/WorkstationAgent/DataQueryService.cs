@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using Obrotro.Cds.Protocol.Worker;
 using Obrotro.Cds.CdsUtilities;
 using Obrotro.Cds.Protocol.Controller;
+using Fault = Obrotro.Cds.Protocol.Worker.Fault;
+using ErrorType = Obrotro.Cds.Protocol.Worker.ErrorType;
 using System.Security.Principal;
 using System.ServiceModel.Channels;
 

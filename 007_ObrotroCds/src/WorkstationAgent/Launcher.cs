@@ -2,7 +2,7 @@ using Obrotro.Cds.Protocol;
 using Obrotro.Cds.Protocol.Controller;
 using Obrotro.Cds.Protocol.Worker;
 using Obrotro.Cds.CdsUtilities;
-using obrotro.cds.protocolstack;
+using Obrotro.Cds.ProtocolStack;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
@@ -88,7 +88,7 @@ namespace Obrotro.Cds.WorkstationAgent
             // stack to stop listening.
             lock (lockInstance)
             {
-                if (arg.Type == ChangeType.Deleted)
+                if (arg.Type == ChangeType.Delete)
                 {
                     if (currentRequest != null)
                     {
@@ -239,9 +239,9 @@ namespace Obrotro.Cds.WorkstationAgent
                                         // Translating the IP address type received from the StackController to 
                                         //the IP Address type eunmeraton expected by the SF SDK 
                                         if (item.IPAddressType == "FQDN")
-                                            address.AddressType = AddressType.Fqdn;
+                                            address.AddressType = AddressType.FullyQualifiedDomainName;
                                         else
-                                            address.AddressType = AddressType.IPV4;
+                                            address.AddressType = AddressType.DottedQuad;
 
                                         reply.Addresses.Add(address);
                                     }
@@ -249,7 +249,7 @@ namespace Obrotro.Cds.WorkstationAgent
                             }
                             catch (OperationFailedException e)
                             {
-                                reply.Result = PrepareResult.OtherError;
+                                reply.Result = PrepareResult.Failed;
                                 if (e.InnerException != null)
                                 {
                                     Log.TraceErr("StartListening call to comms stack has failed, exception {0}, innerExceptionType {1}", e.Message, e.InnerException.GetType());
@@ -269,7 +269,7 @@ namespace Obrotro.Cds.WorkstationAgent
                             // instead of being thrown.
                             LaunchExpiryCallback(null);
                             Log.TraceErr("Unexpected exception {0} while preparing for session", ex.ToString());
-                            reply.Result = PrepareResult.OtherError;
+                            reply.Result = PrepareResult.Failed;
                         }
                     }
                 }
@@ -525,7 +525,7 @@ namespace Obrotro.Cds.WorkstationAgent
                 // On a successful validation, the controller may provide some policy
                 // We need to apply this to the keys under the SessionSettings section 
                 // of the dyanmic data store.
-                if (vReply.ValidateResult == ValidateResult.Success && vReply.Settings!=null)
+                if (vReply.ValidateResult == ValidateResult.Allow && vReply.Settings!=null)
                   {
                         Log.TraceMsg("Setting policy settings");
                         /// Add the policy settings here

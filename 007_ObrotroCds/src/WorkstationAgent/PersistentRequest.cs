@@ -159,7 +159,7 @@ namespace Obrotro.Cds.WorkstationAgent
         static public void Validate(GetRequest request)
         {
             Fault fault = new Fault();
-            fault.Reason = ErrorType.Unspecified;
+            fault.Reason = ErrorType.Unknown;
             if (string.IsNullOrEmpty(request.QueryId))
             {
                 fault.Message = "Request does not contain query Id";

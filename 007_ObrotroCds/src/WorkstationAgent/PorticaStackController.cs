@@ -13,7 +13,7 @@ using System.Xml.XPath;
 using Obrotro.Cds.CdsUtilities;
 
 using Obrotro.Cds.CdsUtilities.EventLogManagement;
-using Obrotro.Cds.CdsUtilities.NTEventLog;
+using static Obrotro.Cds.CdsUtilities.NTEventLog;
 
 using Obrotro.Cds.StackCommon;
 
@@ -21,7 +21,7 @@ using Obrotro.Cds.StackManager;
 
 using Obrotro.Portica.Sdk;
 
-using obrotro.cds.protocolstack;
+using Obrotro.Cds.ProtocolStack;
 
 
 namespace Obrotro.Cds.WorkstationAgent

@@ -4,7 +4,6 @@ namespace Obrotro.Cds.WorkstationAgent
     using System.ServiceModel;
 
     using Obrotro.Cds.CdsUtilities;
-    using Obrotro.Cds.NativeCalls;
     using Obrotro.Cds.StackManager;
 
     /// <summary>
@@ -86,7 +85,7 @@ namespace Obrotro.Cds.WorkstationAgent
         /// <summary>
         /// The interface contract to the protocol stack assembly
         /// </summary>
-        private obrotro.cds.protocolstack.IProtocolStack m_protocolStack;
+        private Obrotro.Cds.ProtocolStack.IProtocolStack m_protocolStack;
 
         /// <summary>
         /// The session protocol status
@@ -106,7 +105,7 @@ namespace Obrotro.Cds.WorkstationAgent
         /// <summary>
         /// The connection details
         /// </summary>
-        private obrotro.cds.protocolstack.ProtocolConnectionDetails m_stackConnectionDetails;
+        private Obrotro.Cds.ProtocolStack.ProtocolConnectionDetails m_stackConnectionDetails;
 
         /// <summary>
         /// The protocol stack's state
@@ -164,7 +163,7 @@ namespace Obrotro.Cds.WorkstationAgent
         /// <summary>
         /// Gets or sets the interface instance to the protocol stack assembly
         /// </summary>
-        public obrotro.cds.protocolstack.IProtocolStack ProtocolStack
+        public Obrotro.Cds.ProtocolStack.IProtocolStack ProtocolStack
         {
             get { return this.m_protocolStack; }
             set { this.m_protocolStack = value; }
@@ -173,7 +172,7 @@ namespace Obrotro.Cds.WorkstationAgent
         /// <summary>
         /// Gets or sets the connection details related to the protocol stack
         /// </summary>
-        public obrotro.cds.protocolstack.ProtocolConnectionDetails StackConnectionDetails
+        public Obrotro.Cds.ProtocolStack.ProtocolConnectionDetails StackConnectionDetails
         {
             get { return this.m_stackConnectionDetails; }
             set { this.m_stackConnectionDetails = value; }

@@ -6,7 +6,6 @@ namespace Obrotro.Cds.WorkstationAgent
     using System.ServiceModel;
     using System.Threading;
 
-    using Obrotro.Cds.ControllerServices;
     using Obrotro.Cds.CdsUtilities;
     using Obrotro.Cds.Protocol.Worker;
 

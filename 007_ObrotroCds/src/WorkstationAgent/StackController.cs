@@ -11,14 +11,14 @@ namespace Obrotro.Cds.WorkstationAgent
     using System.Threading;
     using System.Xml;
     using System.Xml.XPath;
-    using obrotro.cds.protocolstack;
+    using Obrotro.Cds.ProtocolStack;
     using Obrotro.Cds.CdsController.DynamicDataStore;
     using Obrotro.Cds.CdsController.Portica;
     using Obrotro.Cds.CdsUtilities;
     using Obrotro.Cds.Protocol;
     using Obrotro.Cds.Protocol.Controller;
     using Obrotro.Cds.StackManager;
-    using Obrotro.Cds.WorkStationAgent;
+    using Obrotro.Cds.WorkstationAgent;
     using Obrotro.Portica.Sdk;
 
     /// <summary>
@@ -42,6 +42,9 @@ namespace Obrotro.Cds.WorkstationAgent
 
         // Sessions on this worker.
         private Dictionary<string, WorkerSession> m_sessions;
+
+        // Credentials the controller returned when a session's ticket was validated, by session.
+        private Dictionary<string, Credentials> m_ticketCredentials = new Dictionary<string, Credentials>();
         /// <summary>
         /// Never equal to an ID made by CreateNewSession, so the first lookup finds no session. It
         /// is set to empty after a session is removed. This class reads and changes it and
@@ -165,6 +168,7 @@ namespace Obrotro.Cds.WorkstationAgent
                 // the stack unchanged.
                 reply = m_cache.Launcher.Validate(callersClientDetails.Ticket, callersClientDetails.TicketType, callersClientDetails.LaunchRef, clientConnectionInfo, protocolSession.Id);
                 credentials = reply.Credentials;
+                m_ticketCredentials[protocolSession.Id] = credentials;
             }
             catch (Exception e)
             {
@@ -618,7 +622,7 @@ namespace Obrotro.Cds.WorkstationAgent
                                 List<string> unfoundPermittedKeys = new List<string>(m_validSessionMonitoringKeys);
                                 // Only keys in m_validSessionMonitoringKeys are copied, and any
                                 // other key from the stack is dropped.
-                                foreach (obrotro.cds.protocolstack.MonitorInfoKeyValuePair sessionMonitor in protocol.ProtocolStack.GetSessionMonitoringInfo(m_currentSessionId))
+                                foreach (Obrotro.Cds.ProtocolStack.MonitorInfoKeyValuePair sessionMonitor in protocol.ProtocolStack.GetSessionMonitoringInfo(m_currentSessionId))
                                 {
                                     if (m_validSessionMonitoringKeys.Contains(sessionMonitor.Key))
                                     {
@@ -934,6 +938,7 @@ namespace Obrotro.Cds.WorkstationAgent
                         // Removed from the map before Dispose, so the dictionary never holds a
                         // disposed session.
                         m_sessions.Remove(removeSessionId);
+                        m_ticketCredentials.Remove(removeSessionId);
                         sessionToDispose.Dispose();
                     }
                 }
@@ -1497,6 +1502,12 @@ namespace Obrotro.Cds.WorkstationAgent
             {
                 throw new OperationFailedException("No active protocol defined");
             }
+        }
+
+        public Credentials GetTicketCredentials(string session)
+        {
+            Credentials credentials;
+            return m_ticketCredentials.TryGetValue(session, out credentials) ? credentials : null;
         }
 
         public void SetConfiguration(string configuration)

@@ -10,6 +10,7 @@ using Obrotro.Cds.CdsController.DynamicDataStore;
 using Obrotro.Cds.CdsUtilities;
 using Obrotro.Cds.Protocol.Controller;
 using Obrotro.Cds.Protocol.Worker;
+using Fault = Obrotro.Cds.Protocol.Controller.Fault;
 using Obrotro.Diagnostics;
 
 namespace Obrotro.Cds.WorkstationAgent
@@ -640,10 +641,10 @@ namespace Obrotro.Cds.WorkstationAgent
                 switch (args.Type)
                 {
                     case ChangeType.Add:
-                    case ChangeType.Modify:
+                    case ChangeType.Update:
                         request.PropertiesChanged.Add(name);
                         break;
-                    case ChangeType.Remove:
+                    case ChangeType.Delete:
                         // Only removals of an exact "Session.*" registration are reported as
                         // deletions; any other removal records just the event time.
                         if (args.EventKeyElement != null

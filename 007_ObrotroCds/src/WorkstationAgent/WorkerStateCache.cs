@@ -1327,6 +1327,8 @@ namespace Obrotro.Cds.WorkstationAgent
         /// </summary>
         public void AddService(ServiceDescription service)
         {
+            // A start-up retry publishes the service again; the new description replaces the old.
+            workerServices.RemoveAll(s => s.ServiceType == service.ServiceType);
             workerServices.Add(service);
         }
 

@@ -10,69 +10,69 @@ namespace obrotro.cds.protocolstack
     {
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/Initialize", ReplyAction="http://Obrotro.Cds.ProtocolStack/IProtocolStack/InitializeResponse")]
-        [System.ServiceModel.FaultContractAttribute(typeof(obrotro.cds.protocolstack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/InitializeProtocolStackFaultFault", Name="ProtocolStackFault")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Obrotro.Cds.ProtocolStack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/InitializeProtocolStackFaultFault", Name="ProtocolStackFault")]
         void Initialize(string protocolStack);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/Uninitialize", ReplyAction="http://Obrotro.Cds.ProtocolStack/IProtocolStack/UninitializeResponse")]
-        [System.ServiceModel.FaultContractAttribute(typeof(obrotro.cds.protocolstack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/UninitializeProtocolStackFaultFault", Name="ProtocolStackFault")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Obrotro.Cds.ProtocolStack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/UninitializeProtocolStackFaultFault", Name="ProtocolStackFault")]
         void Uninitialize();
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/PrepareForConnection", ReplyAction="http://Obrotro.Cds.ProtocolStack/IProtocolStack/PrepareForConnectionResponse")]
-        [System.ServiceModel.FaultContractAttribute(typeof(obrotro.cds.protocolstack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/PrepareForConnectionProtocolStackFaul" +
+        [System.ServiceModel.FaultContractAttribute(typeof(Obrotro.Cds.ProtocolStack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/PrepareForConnectionProtocolStackFaul" +
             "tFault", Name="ProtocolStackFault")]
-        obrotro.cds.protocolstack.ProtocolConnectionDetails PrepareForConnection(string launchToken, System.TimeSpan timeout);
+        Obrotro.Cds.ProtocolStack.ProtocolConnectionDetails PrepareForConnection(string launchToken, System.TimeSpan timeout);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/CancelPrepareForConnection", ReplyAction="http://Obrotro.Cds.ProtocolStack/IProtocolStack/CancelPrepareForConnectionResponse")]
-        [System.ServiceModel.FaultContractAttribute(typeof(obrotro.cds.protocolstack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/CancelPrepareForConnectionPr" +
+        [System.ServiceModel.FaultContractAttribute(typeof(Obrotro.Cds.ProtocolStack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/CancelPrepareForConnectionPr" +
             "otocolStackFaultFault", Name="ProtocolStackFault")]
         void CancelPrepareForConnection(string launchToken);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/Detach", ReplyAction="http://Obrotro.Cds.ProtocolStack/IProtocolStack/DetachResponse")]
-        [System.ServiceModel.FaultContractAttribute(typeof(obrotro.cds.protocolstack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/DetachProtocolStackFaultFault", Name="ProtocolStackFault")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Obrotro.Cds.ProtocolStack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/DetachProtocolStackFaultFault", Name="ProtocolStackFault")]
         void Detach(string session, System.TimeSpan timeout);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/Disconnect", ReplyAction="http://Obrotro.Cds.ProtocolStack/IProtocolStack/DisconnectResponse")]
-        [System.ServiceModel.FaultContractAttribute(typeof(obrotro.cds.protocolstack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/DisconnectProtocolStackFaultF" +
+        [System.ServiceModel.FaultContractAttribute(typeof(Obrotro.Cds.ProtocolStack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/DisconnectProtocolStackFaultF" +
             "ault", Name="ProtocolStackFault")]
         void Disconnect(string session, System.TimeSpan timeout);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/LogOff", ReplyAction="http://Obrotro.Cds.ProtocolStack/IProtocolStack/LogOffResponse")]
-        [System.ServiceModel.FaultContractAttribute(typeof(obrotro.cds.protocolstack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/LogOffProtocolStackFaultFault" +
+        [System.ServiceModel.FaultContractAttribute(typeof(Obrotro.Cds.ProtocolStack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/LogOffProtocolStackFaultFault" +
             "", Name="ProtocolStackFault")]
         void LogOff(string session, System.TimeSpan timeout);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/SendMessage", ReplyAction="http://Obrotro.Cds.ProtocolStack/IProtocolStack/SendMessageResponse")]
-        [System.ServiceModel.FaultContractAttribute(typeof(obrotro.cds.protocolstack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/SendMessageProtocolStackFaultF" +
+        [System.ServiceModel.FaultContractAttribute(typeof(Obrotro.Cds.ProtocolStack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/SendMessageProtocolStackFaultF" +
             "ault", Name="ProtocolStackFault")]
         void SendMessage(string session, string title, string text, string style, System.TimeSpan timeout);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/NotifyDetectedLogOff", ReplyAction="http://Obrotro.Cds.ProtocolStack/IProtocolStack/NotifyDetectedLogOffResponse")]
-        [System.ServiceModel.FaultContractAttribute(typeof(obrotro.cds.protocolstack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/NotifyDetectedLogOffProtoco" +
+        [System.ServiceModel.FaultContractAttribute(typeof(Obrotro.Cds.ProtocolStack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/NotifyDetectedLogOffProtoco" +
             "lStackFaultFault", Name="ProtocolStackFault")]
         void NotifyDetectedLogOff(int sessionId);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetSessionMonitoringInfo", ReplyAction="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetSessionMonitoringInfoResponse")]
-        [System.ServiceModel.FaultContractAttribute(typeof(obrotro.cds.protocolstack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetSessionMonitoringInfoProto" +
+        [System.ServiceModel.FaultContractAttribute(typeof(Obrotro.Cds.ProtocolStack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetSessionMonitoringInfoProto" +
             "colStackFaultFault", Name="ProtocolStackFault")]
-        obrotro.cds.protocolstack.MonitorInfoKeyValuePair[] GetSessionMonitoringInfo(string session);
+        Obrotro.Cds.ProtocolStack.MonitorInfoKeyValuePair[] GetSessionMonitoringInfo(string session);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetStackState", ReplyAction="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetStackStateResponse")]
-        [System.ServiceModel.FaultContractAttribute(typeof(obrotro.cds.protocolstack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetStackStateProtocolStackFaultF" +
+        [System.ServiceModel.FaultContractAttribute(typeof(Obrotro.Cds.ProtocolStack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetStackStateProtocolStackFaultF" +
             "ault", Name="ProtocolStackFault")]
         string GetStackState();
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetStackName", ReplyAction="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetStackNameResponse")]
-        [System.ServiceModel.FaultContractAttribute(typeof(obrotro.cds.protocolstack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetStackNameProtocolStackFault" +
+        [System.ServiceModel.FaultContractAttribute(typeof(Obrotro.Cds.ProtocolStack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetStackNameProtocolStackFault" +
             "Fault", Name="ProtocolStackFault")]
         string GetStackName();
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetStackVersion", ReplyAction="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetStackVersionResponse")]
-        [System.ServiceModel.FaultContractAttribute(typeof(obrotro.cds.protocolstack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetStackVersionProtocolStackF" +
+        [System.ServiceModel.FaultContractAttribute(typeof(Obrotro.Cds.ProtocolStack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetStackVersionProtocolStackF" +
             "aultFault", Name="ProtocolStackFault")]
         string GetStackVersion();
         
         [System.ServiceModel.OperationContractAttribute(Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetActualSessionId", ReplyAction="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetActualSessionIdResponse")]
-        [System.ServiceModel.FaultContractAttribute(typeof(obrotro.cds.protocolstack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetActualSessionIdProtocol" +
+        [System.ServiceModel.FaultContractAttribute(typeof(Obrotro.Cds.ProtocolStack.ProtocolStackFault), Action="http://Obrotro.Cds.ProtocolStack/IProtocolStack/GetActualSessionIdProtocol" +
             "StackFaultFault", Name="ProtocolStackFault")]
         int GetActualSessionId();
     }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.Xml;
+using Obrotro.Cds.Protocol.Worker;
 
 namespace Obrotro.Cds.Protocol.Controller
 {

@@ -2,6 +2,7 @@ using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.Runtime.Serialization;
 using System.ServiceModel;
+using Obrotro.Cds.Protocol.Worker;
 
 namespace Obrotro.Cds.Protocol.Controller
 {
