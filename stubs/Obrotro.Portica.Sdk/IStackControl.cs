@@ -68,6 +68,7 @@ namespace Obrotro.Portica.Sdk
     public enum IcaStackStateEnum
     {
         icaStackStateUninitialized,
+        icaStackStateIdle,
         icaStackStatePreparing,
         icaStackStateListening,
         icaStackStateConnected,

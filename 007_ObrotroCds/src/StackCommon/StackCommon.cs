@@ -20,15 +20,19 @@ namespace Obrotro.Cds.StackCommon
     /// </summary>
     public static class StackCommonRoutines
     {
-        /// <summary>The ProtocolSessionState name of an ICA stack state.</summary>
+        /// <summary>
+        /// The ProtocolSessionState name of an ICA stack state: an idle stack has no session, and
+        /// one preparing or listening for a brokered connection has a new one.
+        /// </summary>
         public static string ConvertPicaStateToSessionState(IcaStackStateEnum state)
         {
             switch (state)
             {
-                case IcaStackStateEnum.icaStackStatePreparing:
-                    return "PreparingNewSession";
-                case IcaStackStateEnum.icaStackStateListening:
+                case IcaStackStateEnum.icaStackStateIdle:
                     return "Available";
+                case IcaStackStateEnum.icaStackStatePreparing:
+                case IcaStackStateEnum.icaStackStateListening:
+                    return "PreparingNewSession";
                 case IcaStackStateEnum.icaStackStateConnected:
                     return "Connected";
                 case IcaStackStateEnum.icaStackStateActive:
@@ -47,9 +51,10 @@ namespace Obrotro.Cds.StackCommon
             {
                 case IcaStackStateEnum.icaStackStateUninitialized:
                     return "Unavailable";
+                case IcaStackStateEnum.icaStackStatePreparing:
                 case IcaStackStateEnum.icaStackStateListening:
                     return "Listening";
-                case IcaStackStateEnum.icaStackStatePreparing:
+                case IcaStackStateEnum.icaStackStateIdle:
                 case IcaStackStateEnum.icaStackStateConnected:
                 case IcaStackStateEnum.icaStackStateActive:
                 case IcaStackStateEnum.icaStackStateDisconnected:

@@ -799,10 +799,10 @@ namespace Obrotro.Cds.WorkstationAgent
                             m_wcfChannel.Opened += WcfChannelOpened;
                             m_wcfChannel.Faulted += WcfChannelFaulted;
                             m_wcfChannel.Closed += WcfChannelClosed;
-                            // Open raises the Opened event on this thread while the lock is still
-                            // held. So WcfChannelOpened resyncs state and user before
-                            // m_hasSuccessfullyConnected becomes true.
+                            // State and user are resynchronised while the lock is still held, so
+                            // before m_hasSuccessfullyConnected becomes true.
                             m_wcfChannel.Open();
+                            SynchroniseWithService();
 
                             // If SetPolicyConfigMode below throws, this flag is already true. The
                             // finally block then waits the interval, and later passes take the
@@ -889,7 +889,14 @@ namespace Obrotro.Cds.WorkstationAgent
                 Log.TraceMsg("PortICA WCF Connection Opened");
 
                 m_eventLogManager.DetectedInfo("PortIcaConnection", (EventId)eventIdsResIds.CdsAgentConnectedToPorticaMessageId);
+            }
 
+            /// <summary>
+            /// Run once Open has returned: Mono raises Opened before its duplex channel receives
+            /// replies, so a call made from the Opened handler would wait until it timed out.
+            /// </summary>
+            private void SynchroniseWithService()
+            {
                 //get last stackstate from portica
                 IcaStackStateEnum icaStackState = m_picaProxy.GetCurrentStackState();
                 // Every successful (re)connection pushes the service's current stack state and
