@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.DirectoryServices;
 using System.Linq;
 using System.Security.Principal;
 using System.ServiceModel;
@@ -45,7 +44,7 @@ namespace WorkstationAgent.Tests
         /// <summary>The farm as a directory would answer: one controller per port, on loopback.</summary>
         private void Farm(params int[] ports)
         {
-            cache.ADProvider = new DirectoryAnswer(ports.Select(port => new ADControllerInfo("ddc" + port, "localhost", null, new[]
+            cache.ADProvider = new DirectoryAnswer(ComputerSid, ports.Select(port => new ADControllerInfo("ddc" + port, "localhost", null, new[]
             {
                 new RegistrarEndpointInfo
                 {
@@ -135,47 +134,6 @@ namespace WorkstationAgent.Tests
                 Assert.False(manager.IsConnected);
                 Assert.Equal(new long[] { 1218, 1235, 1221, 1223 }, EventLogThrottlingTests.EventIds(source).Take(4).ToArray());
             }
-        }
-
-        /// <summary>
-        /// What Active Directory would answer for the farm and this computer.
-        /// </summary>
-        private class DirectoryAnswer : IADSupportProvider, IADFarm
-        {
-            private readonly IList<ADControllerInfo> controllers;
-
-            public DirectoryAnswer(IList<ADControllerInfo> controllers)
-            {
-                this.controllers = controllers;
-            }
-
-            public IADFarm Farm { get { return this; } }
-            public IList<ADControllerInfo> FindControllers() { return controllers; }
-            public SecurityIdentifier FindThisComputerSid() { return ComputerSid; }
-            public void Dispose() { }
-
-            public string FindThisComputerDN() { throw new NotSupportedException(); }
-            public ComputerAttributes FindAttributesForComputerSid(SecurityIdentifier computerSid) { throw new NotSupportedException(); }
-            public bool IsOUFarmOU(string ouDN) { throw new NotSupportedException(); }
-            public bool IsChildDNInUse(string ouDN, string childName) { throw new NotSupportedException(); }
-            public string NormaliseName(string name) { throw new NotSupportedException(); }
-            public string FindObjectGuid(string objectDN) { throw new NotSupportedException(); }
-            public IADFarm CreateFarm(string normalizedFarmDN, string farmName, CreateFarmProgressCallback progressCallback) { throw new NotSupportedException(); }
-            public IADFarm CreateFarm(string farmContainerDN, string ouName, string farmName, CreateFarmProgressCallback progressCallback) { throw new NotSupportedException(); }
-            public IADFarm FindFarmByGuid(string farmGuid) { throw new NotSupportedException(); }
-            public IADFarm FindFarmByDN(string distinguishedName) { throw new NotSupportedException(); }
-            public string FindObjectDN(string objectGuid) { throw new NotSupportedException(); }
-            public DirectoryEntry BindToObject(Guid objectGuid) { throw new NotSupportedException(); }
-            public DirectoryEntry BindToObject(string objectDN) { throw new NotSupportedException(); }
-            public bool IsCriticalSystemObject(string objectDN) { throw new NotSupportedException(); }
-            public bool IsDomainRoot(string objectDN) { throw new NotSupportedException(); }
-            public void AddControllerToFarm(string controllerDN) { throw new NotSupportedException(); }
-            public void RemoveControllerFromFarm(string controllerDN) { throw new NotSupportedException(); }
-            public void UpdateControllerScp(string controllerDN, IList<RegistrarEndpointInfo> wcfEndpoints) { throw new NotSupportedException(); }
-            public ServiceAuthorizationManager ServerAuthorisationManager(NotifyUnauthorizedUser unauthorizedUserHandler) { throw new NotSupportedException(); }
-            public SecurityIdentifier ControllersGroupSid { get { throw new NotSupportedException(); } }
-            public void DisableStaleScpsForCurrentController() { throw new NotSupportedException(); }
-            public string CurrentMachineDN { get { throw new NotSupportedException(); } }
         }
     }
 }

@@ -5,7 +5,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
 {
     /// <summary>
     /// A dotted pattern whose parts may be "*" or an alternative list such as "(b|c)". Equality
-    /// also compares the event key index and the opaque data by reference, so the same text with
+    /// also compares the event key index and the opaque data (with Equals), so the same text with
     /// different opaque data is a distinct listener key.
     /// </summary>
     internal class DataQuery : IEquatable<DataQuery>
@@ -160,7 +160,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
 
             return this.m_stringRepresentation == other.m_stringRepresentation
                 && this.m_eventKeyElementIndex == other.m_eventKeyElementIndex
-                && this.m_opaqueData == other.m_opaqueData
+                && object.Equals(this.m_opaqueData, other.m_opaqueData)
                 ;
         }
         #endregion

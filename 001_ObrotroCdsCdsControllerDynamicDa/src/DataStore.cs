@@ -489,8 +489,8 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
             // Add new listener to worker event handlers dictionary.
             try
             {
-                // The key includes the index and opaque data, so removal must pass the same values
-                // that were used to add it.
+                // The key includes the index and opaque data, so removal must pass values equal to
+                // those used to add it.
                 DataQuery dataQuery = new DataQuery(keyElementIndex, query, opaqueData);
                 DataStoreEventHandler existingHandler;
                 if (!m_workerEventListeners.TryGetValue(dataQuery, out existingHandler))

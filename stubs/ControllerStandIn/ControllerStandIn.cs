@@ -85,6 +85,7 @@ namespace Obrotro.Cds.ControllerStandIn
             Record(request);
             ValidateReply reply = new ValidateReply();
             reply.ValidateResult = m_validateResult;
+            reply.Settings = new XmlDocument().CreateElement("Settings", "http://schemas.obrotro.com/CBP");
             return reply;
         }
 

@@ -22,8 +22,6 @@ namespace Obrotro.Cds.IcaStackService
         private IStackControlCallback m_callback;
         private IcaStackStateEnum m_state = IcaStackStateEnum.icaStackStateIdle;
         private User m_user = new User();
-        private string m_clientName = string.Empty;
-        private string m_clientAddress = string.Empty;
 
         public IcaStackService(string address)
         {
@@ -52,16 +50,6 @@ namespace Obrotro.Cds.IcaStackService
             get { return m_callback != null; }
         }
 
-        /// <summary>A client logged on: the agent is told of the user and the active session.</summary>
-        public void LogOn(string domain, string userName, string clientName, string clientAddress)
-        {
-            m_user = new User { Domain = domain, UserName = userName };
-            m_clientName = clientName;
-            m_clientAddress = clientAddress;
-            m_callback.NotifyUserChanged(m_user);
-            SetState(IcaStackStateEnum.icaStackStateActive);
-        }
-
         /// <summary>The stack failed; the agent is told.</summary>
         public void ReportError(string error, string message)
         {
@@ -78,8 +66,6 @@ namespace Obrotro.Cds.IcaStackService
         {
             Track();
             m_user = new User();
-            m_clientName = string.Empty;
-            m_clientAddress = string.Empty;
             m_callback.NotifyUserChanged(m_user);
             SetState(IcaStackStateEnum.icaStackStateIdle);
         }
@@ -113,7 +99,7 @@ namespace Obrotro.Cds.IcaStackService
         public string GetCurrentConfiguration()
         {
             Track();
-            return "<Config xmlns=\"Portica.xsd\"><Client><Address>" + m_clientAddress + "</Address><Name>" + m_clientName + "</Name></Client></Config>";
+            return "<Config xmlns=\"Portica.xsd\"><Client><Address /><Name /></Client></Config>";
         }
 
         public void SetPolicyConfigMode(PolicyConfigModeEnum mode)

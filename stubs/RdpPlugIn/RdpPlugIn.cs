@@ -38,6 +38,7 @@ namespace Obrotro.Cds.RdpPlugIn
         private string m_stackState = "NotListening";
         private string m_sessionId = string.Empty;
         private string m_clientName = string.Empty;
+        private string m_sessionState = "Available";
 
         private RdpStack(string stackManagerAddress, string protocolAddress)
         {
@@ -75,12 +76,26 @@ namespace Obrotro.Cds.RdpPlugIn
         public void ReportSession(string state, string domain, string user, string clientName)
         {
             m_clientName = clientName;
+            m_sessionState = state;
             m_sessionId = Tell(manager => manager.SessionStateChanged(m_token, m_sessionId, state));
             if (user != null)
             {
                 m_sessionId = Tell(manager => manager.UserChanged(m_token, m_sessionId, domain, user));
             }
             SetStackState(state == "PreparingNewSession" ? "Listening" : "NotListening");
+        }
+
+        /// <summary>A connecting client presents its ticket; the agent answers whether it may log on.</summary>
+        public ValidationResult ValidateClient(string ticket, string launchRef)
+        {
+            ClientDetails client = new ClientDetails { ClientAddress = "127.0.0.1", ClientHardwareID = "00001234", ClientName = m_clientName, LaunchRef = launchRef, Ticket = ticket, TicketType = "Launch" };
+            return Tell(manager => manager.ValidateConnection(m_token, new ProtocolSession { Id = m_sessionId }, null, client));
+        }
+
+        /// <summary>The stack asks the agent for the session's licence.</summary>
+        public bool RequestLicense()
+        {
+            return Tell(manager => manager.LicenseRequest(m_token, m_sessionId));
         }
 
         /// <summary>The stack failed; the agent is told.</summary>
@@ -141,6 +156,10 @@ namespace Obrotro.Cds.RdpPlugIn
 
         public void SendMessage(string session, string title, string text, string style, TimeSpan timeout)
         {
+            if (m_sessionState != "Active")
+            {
+                throw new FaultException<ProtocolStackFault>(new ProtocolStackFault { Message = "No active session", Reason = m_sessionState });
+            }
             lock (m_messages)
             {
                 m_messages.Add(title + ": " + text);

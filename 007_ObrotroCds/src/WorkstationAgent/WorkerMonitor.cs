@@ -52,8 +52,8 @@ namespace Obrotro.Cds.WorkstationAgent
             }
 
             /// <summary>
-            /// GetHashCode is not overridden, so two equal keys can still hash differently in a
-            /// hash-based collection.
+            /// Keys with the same query id and property are equal, so a listener is removed with a
+            /// new key equal to the one it was added with.
             /// </summary>
             public Boolean Equals(QueryKey other)
             {
@@ -62,6 +62,16 @@ namespace Obrotro.Cds.WorkstationAgent
                     return false;
                 }
                 return m_queryId == other.m_queryId && m_property == other.m_property;
+            }
+
+            public override bool Equals(object obj)
+            {
+                return Equals(obj as QueryKey);
+            }
+
+            public override int GetHashCode()
+            {
+                return (m_queryId + "." + m_property).GetHashCode();
             }
 
             private string m_queryId;
@@ -316,6 +326,9 @@ namespace Obrotro.Cds.WorkstationAgent
                                 {
                                     // It is time to send a keep alive message
                                     SendNotification(request);
+                                    // One that could not be delivered is tried again a period
+                                    // from now, not at once.
+                                    keepAliveSendTime = Max(request.LastNotificationSent, currentTime) + request.KeepAlivePeriod;
                                 }
 
                                 // Save the time of the next scheduled keep alive message
