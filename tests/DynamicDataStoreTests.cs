@@ -81,6 +81,36 @@ namespace WorkstationAgent.Tests
         }
 
         [Fact]
+        public void AListenerOnAParentPathHearsTheDeleteOfAKeyBelowItAsItHearsItsUpdate()
+        {
+            string workerId = NewWorker();
+            DataStore store = DataStore.Instance;
+            var heard = new List<string>();
+            var done = new AutoResetEvent(false);
+            DataStoreEventHandler handler = delegate(DataStoreEventArgs args)
+            {
+                lock (heard)
+                {
+                    heard.Add(args.Type + " " + args.EventKeyElement);
+                }
+                done.Set();
+            };
+            store.AddWorkerEventListener("Session.*", handler, 1, null);
+            try
+            {
+                store.UpdateWorkerData(workerId, "Session.1.Client.Name", "client-1");
+                Assert.True(done.WaitOne(5000));
+                store.DeleteWorkerData(workerId, "Session.1.Client.Name");
+                Assert.True(done.WaitOne(5000));
+            }
+            finally
+            {
+                store.RemoveWorkerEventListener("Session.*", handler, 1, null);
+            }
+            Assert.Equal(new[] { "Update 1", "Delete 1" }, heard.ToArray());
+        }
+
+        [Fact]
         public void AnUnknownWorkerRaisesWorkerNotFound()
         {
             Assert.Throws<WorkerNotFoundException>(() => DataStore.Instance.Query("no-such-worker", "*"));

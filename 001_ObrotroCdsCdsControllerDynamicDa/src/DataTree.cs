@@ -99,7 +99,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
             // A null entry would fail later, at entry.Key during recursion, after part of the tree
             // had already changed.
             if (entries.Contains(null))
-                throw new ArgumentException("entries", "entries cannot contain null");
+                throw new ArgumentException("entries cannot contain null", "entries");
 
             // Collect the data update events.
             IDictionary<DataQuery, EventEntry> eventEntries = new Dictionary<DataQuery, EventEntry>();
@@ -488,6 +488,16 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
                                 wildcardedEvents.Add(query);
                             }
                         }
+                    }
+                    else
+                    {
+                        // A query that ended above this level covers the deleted key as it does
+                        // an update, so it goes on down to get its Delete event.
+                        if (null == wildcardedEvents)
+                        {
+                            wildcardedEvents = new List<DataQuery>();
+                        }
+                        wildcardedEvents.Add(query);
                     }
                 }
             }

@@ -68,7 +68,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
         {
             if (String.IsNullOrEmpty(workerId))
             {
-                throw new ArgumentException("workerId", "WorkerId cannot be null or empty");
+                throw new ArgumentException("WorkerId cannot be null or empty", "workerId");
             }
             
             m_workerId = workerId;
