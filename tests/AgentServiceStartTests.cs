@@ -50,6 +50,11 @@ namespace WorkstationAgent.Tests
             string log = File.ReadAllText(Path.Combine(run, "WorkstationAgent.log"));
             Assert.True(log.IndexOf("AgentService.OnStart entered") < log.IndexOf("Setting Suppress per controller authorization messages Configuration to default True"));
             Assert.True(log.IndexOf("Setting Suppress per controller authorization messages Configuration to default True") < log.IndexOf("Exception while starting workstation agent service: System.NotImplementedException"));
+            // mono-service removes its lock file once OnStart has returned, after the entries above.
+            for (int i = 0; i < 100 && File.Exists(Path.Combine(run, "agent.lock")); i++)
+            {
+                Thread.Sleep(100);
+            }
             Assert.False(File.Exists(Path.Combine(run, "agent.lock")));
         }
     }
