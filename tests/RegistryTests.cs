@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Microsoft.Win32;
 using Obrotro.Cds.CdsUtilities;
 using Xunit;
@@ -36,6 +37,40 @@ namespace WorkstationAgent.Tests
 
                 Assert.Null(registry.LocalMachine.OpenSubKey(path + @"\Absent"));
                 Assert.Equal(1494, registry.GetValue(@"HKEY_LOCAL_MACHINE\" + path, "Port", null));
+            }
+        }
+
+        [Fact]
+        public void AWaitForAChangeEndsFalseWhenItsKeyIsClosedOrMissing()
+        {
+            string path = @"Software\Obrotro\Tests\" + Guid.NewGuid().ToString("N");
+            using (Win32Registry registry = new Win32Registry())
+            {
+                IRegistryKey key = registry.LocalMachine.CreateSubKey(path);
+                bool? changed = null;
+                Exception failure = null;
+                var waiter = new Thread(() =>
+                {
+                    try
+                    {
+                        changed = key.WaitForKeyValuesChange(true, RegistryNotifyFilters.ValueChange);
+                    }
+                    catch (Exception e)
+                    {
+                        failure = e;
+                    }
+                });
+                waiter.Start();
+                Thread.Sleep(500);
+                key.Close();
+                Assert.True(waiter.Join(5000));
+                Assert.Null(failure);
+                Assert.False(changed);
+            }
+
+            using (var manager = new RegistryDataManager(new Win32Registry().LocalMachine))
+            {
+                Assert.False(manager.WaitForRegistryChange(path + @"\Absent"));
             }
         }
     }

@@ -129,7 +129,7 @@ namespace Obrotro.Cds.CdsUtilities
         [Conditional("DEBUG")]
         public static void DebugMsg(object obj)
         {
-            Trace(TraceDebugMsgProc, (obj == null ? "null" : obj.ToString()));
+            Trace(TraceDebugMsgProc, "{0}", (obj == null ? "null" : obj.ToString()));
         }
 
         [Conditional("DEBUG")]

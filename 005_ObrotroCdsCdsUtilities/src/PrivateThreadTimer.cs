@@ -65,9 +65,10 @@ namespace Obrotro.Cds.CdsUtilities
         [SuppressMessage("Microsoft.Design","CA1031:DoNotCatchGeneralExceptionTypes", Justification="Do not want any failure in the event handler to kill the controller service")]
         private void TimerThreadBody()
         {
-            // m_started is read without the lock. Stop clears it and then signals the event, so
-            // the loop ends after the current handler and wait finish.
-            while (m_started)
+            // m_started and m_thread are read without the lock. Stop clears them and then signals
+            // the event, so the loop ends after the current handler and wait finish; a handler
+            // that stops the timer, or restarts it on a new thread, ends it without the wait.
+            while (m_started && m_thread == Thread.CurrentThread)
             {
                 try
                 {
@@ -85,7 +86,10 @@ namespace Obrotro.Cds.CdsUtilities
                 }
 
                 // Wait until "stop" has been called or until the specified interval has elapsed.
-                m_stoppedEvent.WaitOne(m_interval, false);
+                if (m_thread == Thread.CurrentThread)
+                {
+                    m_stoppedEvent.WaitOne(m_interval, false);
+                }
             }
         }
 
@@ -125,17 +129,23 @@ namespace Obrotro.Cds.CdsUtilities
         {
             Log.TraceEntryExit("PrivateThreadTimer.Stop - entry");
             
+            Thread stoppedThread = null;
             lock (m_stateSyncObj)
             {
                 if (m_started)
                 {
                     m_started = false;
                     m_stoppedEvent.Set();   // preempt Interval, so thread will stop ASAP
-                    // Join is called while holding m_stateSyncObj. If a Ticked handler calls Start
-                    // or Stop on this timer, it blocks on the lock and this Join never returns.
-                    m_thread.Join();        // wait for thread to end gracefully
+                    stoppedThread = m_thread;
                     m_thread = null;        // reset thread
                 }
+            }
+
+            // Joined outside m_stateSyncObj, so a Ticked handler can call Start or Stop meanwhile,
+            // and not from the timer's own thread, which cannot wait for itself to end.
+            if (stoppedThread != null && stoppedThread != Thread.CurrentThread)
+            {
+                stoppedThread.Join();        // wait for thread to end gracefully
             }
 
             Log.TraceEntryExit("PrivateThreadTimer.Stop - exit");

@@ -131,7 +131,7 @@ namespace Obrotro.Cds.CdsUtilities
         /// This method waits for a change in the specified registry path.
         /// </summary>
         /// <param name="registryPath">The registry path to monitor for changes.</param>
-        /// <returns>true if a key was changed; false if monitoring was aborted.</returns>
+        /// <returns>true if a key was changed; false if monitoring was aborted or the key does not exist.</returns>
         public bool WaitForRegistryChange(string registryPath)
         {
             IRegistryKey monitorKey;
@@ -141,6 +141,7 @@ namespace Obrotro.Cds.CdsUtilities
                 // The key is registered under the lock so that a concurrent Dispose either sees it
                 // and aborts its wait, or has already nulled m_registryKey and this returns false.
                 monitorKey = m_registryKey.OpenSubKey(registryPath);
+                if (monitorKey == null) { return false; }
                 m_monitorKeys.Add(monitorKey);
             }
 

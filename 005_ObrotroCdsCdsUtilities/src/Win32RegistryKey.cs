@@ -350,7 +350,9 @@ namespace Obrotro.Cds.CdsUtilities
                 throw new ObjectDisposedException("key");
             }
 
-            Log.TraceEntryExit("WaitForKeyValuesChange for registry key '{0}'", key.Name);
+            // The name is kept for the exit trace, because Close may clear key during the wait.
+            string keyName = key.Name;
+            Log.TraceEntryExit("WaitForKeyValuesChange for registry key '{0}'", keyName);
 
             // A fresh event for each call; the asynchronous registration signals it once on the
             // first matching change, so each change must be waited for again with a new
@@ -382,8 +384,8 @@ namespace Obrotro.Cds.CdsUtilities
             } while (wokeWith == WaitHandle.WaitTimeout); // Loop back into the wait if we wake on the timeout
 
             bool watched = (wokeWith == waitWakeChange);
-            // Uses key.Name after the wait; if Close ran during the wait, key is null here.
-            Log.TraceEntryExit("WaitForKeyValuesChange exit for registry key '{0}', result {1}", key.Name, watched);
+            changeEvent.Close();
+            Log.TraceEntryExit("WaitForKeyValuesChange exit for registry key '{0}', result {1}", keyName, watched);
             return watched;
         }
 

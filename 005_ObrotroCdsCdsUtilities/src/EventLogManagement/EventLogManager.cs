@@ -367,9 +367,13 @@ namespace Obrotro.Cds.CdsUtilities.EventLogManagement
             foreach (string groupId in groupIds)
             {
                 EventLogGroup group;
-                // This read happens outside m_eventLogGroupLock. It can race with adds and removes
-                // on other threads, which do take the lock.
-                if (!this.m_eventLogGroups.TryGetValue(groupId, out group))
+                bool groupFound;
+                // Read under m_eventLogGroupLock, which adds and removes on other threads take.
+                lock (this.m_eventLogGroupLock)
+                {
+                    groupFound = this.m_eventLogGroups.TryGetValue(groupId, out group);
+                }
+                if (!groupFound)
                 {
                     // Returns null when no prefix handler matches or the handler does not register
                     // a group. The null branch below covers that case.
@@ -459,8 +463,8 @@ namespace Obrotro.Cds.CdsUtilities.EventLogManagement
             lock (this.m_eventLogGroupLock)
             {
                 // Rechecks under the lock because another thread may have created the group since
-                // the unlocked lookup in DetectedEvent.
-                if (groupId != null && !this.m_eventLogGroups.ContainsKey(groupId))
+                // the lookup in DetectedEvent; such a group is returned as found.
+                if (groupId != null && !this.m_eventLogGroups.TryGetValue(groupId, out group))
                 {
                     foreach (KeyValuePair<string, CreateEventLogGroupHandler> keyValue in this.m_dynamicEventLogCreateHandlers)
                     {

@@ -226,12 +226,16 @@ namespace Obrotro.Cds.CdsUtilities.EventLogManagement
         private void LogEventOccurrence(EventDetails detectedEvent)
         {
             // While throttled, the history is cut to the latest event. After the idle reset,
-            // counting starts from that one entry rather than from the whole flood.
-            if (this.m_isThrottled)
+            // counting starts from that one entry rather than from the whole flood. The lock is
+            // the one DiscardExpiredOccurrences holds while it walks the history.
+            lock (m_stateLock)
             {
-                this.m_occurrenceHistory.Clear();
+                if (this.m_isThrottled)
+                {
+                    this.m_occurrenceHistory.Clear();
+                }
+                this.m_occurrenceHistory.Add(detectedEvent.Time);
             }
-            this.m_occurrenceHistory.Add(detectedEvent.Time);
         }
         #endregion
 
