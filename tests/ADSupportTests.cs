@@ -45,6 +45,18 @@ namespace WorkstationAgent.Tests
             Assert.Throws<InvalidOperationException>(() => new XmlSerializer(typeof(RegistrarEndpointInfo)).Deserialize(new StringReader("<Endpoint/>")));
         }
 
+        /// <summary>
+        /// Under Mono the domain lookup always throws, as a failing one does on Windows.
+        /// </summary>
+        [Fact]
+        public void AFailedControllerLookupIsNotKeptAndIsTriedAgain()
+        {
+            IADFarm farm = ADSupport.CreateVdaRegistryBasedProvider(new[] { "ddc1.example.test" }, null, null, false).FindFarmByGuid(null);
+            Type failure = Assert.ThrowsAny<Exception>(() => farm.FindControllers()).GetType();
+            Assert.Throws(failure, () => farm.FindControllers());
+            Assert.Throws(failure, () => farm.ServerAuthorisationManager(null));
+        }
+
         [Fact]
         public void TheSidAuthorizationManagerRefusesACallWithoutSecurityContext()
         {

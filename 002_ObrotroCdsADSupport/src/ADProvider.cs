@@ -989,7 +989,6 @@ namespace Obrotro.Cds.ADSupport
                             {
                                 Log.TraceMsg("NETBIOS name already exists - trying again");
                                 netbisName = GenerateAccountName(saneName);
-                                i++;
                             }
                             else
                             {

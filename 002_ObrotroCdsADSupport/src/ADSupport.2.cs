@@ -360,14 +360,17 @@ namespace Obrotro.Cds.ADSupport
             if (m_controllerInfoList != null)
                 return;
 
-            m_controllerInfoList = new List<ADControllerInfo>();
+            // Both lists are kept only once the lookup has finished, so a lookup that throws is
+            // tried again on the next call.
+            List<ADControllerInfo> controllerInfoList = new List<ADControllerInfo>();
 
             bool bGetSid = (m_controllerSids == null);
+            List<SecurityIdentifier> controllerSids = m_controllerSids;
 
             if (bGetSid)
             {
                 Log.TraceMsg("A sid will be obtained for each controller");
-                m_controllerSids = new List<SecurityIdentifier>();
+                controllerSids = new List<SecurityIdentifier>();
             }
             else
             {
@@ -473,12 +476,12 @@ namespace Obrotro.Cds.ADSupport
                             c.ControllerRegistrarInfo.Add(ei);
 
                             // add the controller info to the ADProvider
-                            m_controllerInfoList.Add(c);
+                            controllerInfoList.Add(c);
 
                             Log.TraceMsg("Adding controller to list: {0}, {1}, {2}", c.ControllerDns, c.ControllerName, c.ControllerRegistrarInfo[0].Address);
 
                             if (bGetSid)
-                                m_controllerSids.Add(controllerSid);
+                                controllerSids.Add(controllerSid);
                         }
                         catch (Exception e)
                         {
@@ -490,6 +493,8 @@ namespace Obrotro.Cds.ADSupport
                 }
             }
 
+            m_controllerSids = controllerSids;
+            m_controllerInfoList = controllerInfoList;
         }
     }
 }
