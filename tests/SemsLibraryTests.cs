@@ -77,6 +77,7 @@ namespace WorkstationAgent.Tests
                     Thread.Sleep(50);
                 }
                 Assert.Equal(@"C:\Windows\explorer.exe", support.GetDirectProcessExecutionPath(4242));
+                support.SetProcessSession(4242, 3);
                 explorerHandler(this, new SemsExplorerLaunchEventArgs(4242, 3));
                 support.StopDeviceReader();
             }
@@ -89,6 +90,7 @@ namespace WorkstationAgent.Tests
                 "add 4242 4 explorer.exe",
                 "died 17",
                 "ioctl finished 17",
+                "session 4242 3 under the reader's lock True",
                 "metrics 3 WinSta-3",
                 "launch 4242",
                 "ioctl stop",
@@ -163,7 +165,7 @@ namespace WorkstationAgent.Tests
         public IList<string> GetTreePaths(uint processId) { return new[] { "explorer.exe" }; }
         public void RegisterForNewChildProcessNotification(uint cookie, uint parentProcessId, EventHandler<SemsNewChildProcessEventArgs> handler) { }
         public void DeregisterForAllNewChildProcessNotification(uint cookie) { }
-        public void SetProcessSession(uint processId, uint sessionId) { }
+        public void SetProcessSession(uint processId, uint sessionId) { Record("session " + processId + " " + sessionId + " under the reader's lock " + Monitor.IsEntered(this)); }
         public void Initialize() { }
         public string MapPath(string path) { return @"C:\Windows\" + path; }
 

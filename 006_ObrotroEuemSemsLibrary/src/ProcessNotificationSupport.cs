@@ -497,7 +497,11 @@ namespace Obrotro.Euem.Sems.Library
         /// <param name="sessionId">The session number</param>
         public void SetProcessSession(uint processId, uint sessionId)
         {
-            processTree.SetProcessSession(processId, sessionId);
+            // Under the lock the reader thread holds while it adds and removes processes.
+            lock (processTree)
+            {
+                processTree.SetProcessSession(processId, sessionId);
+            }
         }
 
         #endregion
