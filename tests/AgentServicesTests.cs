@@ -110,6 +110,7 @@ namespace WorkstationAgent.Tests
 
                 agent.Controller.SetValidateResult(ValidateResult.Deny);
                 Assert.Equal("Deny", RdpStack.Current.ValidateClient("ticket-3", "ref-1").ValidateResult);
+                Assert.Equal(PrepareResult.Success, Prepare("launch-w", 2000, "RDP").Result);
             }
             finally
             {

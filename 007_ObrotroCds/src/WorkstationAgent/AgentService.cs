@@ -328,14 +328,14 @@ namespace Obrotro.Cds.WorkstationAgent
                             var sidsList = new List<SecurityIdentifier>();
                             foreach (var hardCodedController in hardCodedControllers)
                             {
-                                // this conversion is as specified for the previous method for 
-                                // getting the DDCs from the Active Directory
-                                var nameSplit = hardCodedController.Split('.');
-                                var domName = nameSplit[1] + "\\" + nameSplit[0] + "$";
-
-                                Log.TraceMsg("converting FQDN {0} to {1}", hardCodedController, domName);
                                 try
                                 {
+                                    // this conversion is as specified for the previous method for 
+                                    // getting the DDCs from the Active Directory
+                                    var nameSplit = hardCodedController.Split('.');
+                                    var domName = nameSplit[1] + "\\" + nameSplit[0] + "$";
+
+                                    Log.TraceMsg("converting FQDN {0} to {1}", hardCodedController, domName);
                                     var account = new NTAccount(domName);
                                     // Controllers whose account cannot be translated are logged
                                     // and left out of the SID list, so they will not be

@@ -79,17 +79,19 @@ namespace Obrotro.Cds.WorkstationAgent
             // mismatch returns null without tracing anything.
             if ( typeof(T).FullName == endpoint.Contract)
             {
+                ChannelFactory<T> channelFactory = null;
+                IClientChannel channel = null;
                 try
                 {
                     EndpointAddress endpointAddress = new EndpointAddress(endpoint.Address);
                     // The Binding string is passed as the endpoint configuration name, so it must
                     // name an entry in the application configuration.
-                    ChannelFactory<T> channelFactory = new ChannelFactory<T>(endpoint.Binding, endpointAddress);
+                    channelFactory = new ChannelFactory<T>(endpoint.Binding, endpointAddress);
                     if ( allowNtlmAuthentication == true )
                     {
                         channelFactory.Credentials.Windows.AllowNtlm = true;
                     }
-                    var channel = channelFactory.CreateChannel() as IClientChannel;
+                    channel = channelFactory.CreateChannel() as IClientChannel;
                     // Opening here makes connection failures surface inside this try block rather
                     // than on the caller's first call.
                     channel.Open();
@@ -104,6 +106,15 @@ namespace Obrotro.Cds.WorkstationAgent
                     if (e.InnerException != null)
                     {
                         CdsUtilities.Log.TraceMsg( "Inner exception is {0}", e.InnerException );
+                    }
+                    // A channel that failed to open, and its factory, are aborted rather than left open.
+                    if (channel != null)
+                    {
+                        channel.Abort();
+                    }
+                    if (channelFactory != null)
+                    {
+                        channelFactory.Abort();
                     }
                     if (throwOnError)
                     {

@@ -522,6 +522,13 @@ namespace Obrotro.Cds.WorkstationAgent
                     }
 
                 }
+                // A denied launch is over, so the next launch is accepted. The expiry timer ends
+                // it at once, outside this call, as the stack told to stop listening is the one
+                // waiting for this answer.
+                if (vReply.ValidateResult == ValidateResult.Deny && currentRequest != null)
+                {
+                    expiryTimer = timerFactory.CreateTimer(LaunchExpiryCallback, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(-1));
+                }
                 // On a successful validation, the controller may provide some policy
                 // We need to apply this to the keys under the SessionSettings section 
                 // of the dyanmic data store.

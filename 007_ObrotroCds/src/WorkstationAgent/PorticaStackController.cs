@@ -363,11 +363,9 @@ namespace Obrotro.Cds.WorkstationAgent
             {
                 try
                 {
-                    // The reference is cleared after Close, so a second Uninitialize does nothing.
+                    // The connection is kept after Close, so Initialize can open it again.
                     // Members that use m_picaConnection need Initialize to be called again.
                     m_picaConnection.Close();
-
-                    m_picaConnection = null;
                 }
                 catch (Exception e)
                 {
@@ -639,10 +637,14 @@ namespace Obrotro.Cds.WorkstationAgent
 
             List<String> list = new List<String>();
 
-            // An empty host name makes GetHostEntry return the local machine's addresses.
+            // An empty host name makes GetHostEntry return the local machine's addresses. Only
+            // IPv4 ones are offered, as each is reported as a dotted quad.
             foreach (IPAddress address in Dns.GetHostEntry(String.Empty).AddressList)
             {   
-                list.Add(address.ToString());
+                if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                {
+                    list.Add(address.ToString());
+                }
             }
             
             Log.TraceEntryExit("PorticaController - BuildIcaIPAddressList - exit");

@@ -128,6 +128,7 @@ namespace Obrotro.Cds.WorkstationAgent
             // computer differ even when created in the same tick.
             byte[] bytes = new byte[8];
             rng.GetBytes(bytes);
+            rng.Dispose();
 
             // The id has the form "<computer SID>:<16 hex digits>:<ticks>", e.g.
             // "S-1-5-21-...:0A1B2C3D4E5F6071:635000000000000000"; invariant culture keeps the hex
@@ -332,10 +333,12 @@ namespace Obrotro.Cds.WorkstationAgent
             if (!result)
             {
                 // Raised for both a rejection and a failed call; the handler is not guarded, so an
-                // exception from a subscriber reaches the timer thread.
-                if (HeartbeatFailure != null)
+                // exception from a subscriber reaches the timer thread. The delegate is read once,
+                // so a subscriber leaving meanwhile cannot leave it null at the call.
+                EventHandler heartbeatFailure = HeartbeatFailure;
+                if (heartbeatFailure != null)
                 {
-                    HeartbeatFailure(this, new EventArgs());
+                    heartbeatFailure(this, new EventArgs());
                 }
             }
         }

@@ -246,13 +246,15 @@ namespace Obrotro.Cds.WorkstationAgent
                 CheckForPolicyRegistryKey();
                 CheckForRegistryKey();
 
-                // Once a policy key is open, its value alone decides. An absent or non-integer
-                // policy value gives false without consulting the machine key, unlike the settings
-                // here that fall through on an empty policy value.
+                // A policy value decides when present. An absent or non-integer policy value falls
+                // through to the machine key, as the other settings here do.
                 if (policyRegistryKey != null)
                 {
                     int? value = policyRegistryKey.GetValue("SupportMultipleForest") as int?;
-                    return value != null && value.Value != 0;
+                    if (value != null)
+                    {
+                        return value.Value != 0;
+                    }
                 }
 
                 if (registryKey != null)
@@ -481,9 +483,8 @@ namespace Obrotro.Cds.WorkstationAgent
                         {
                             if (protocolsKey != null)
                             {
-                                // The value is cast directly to String[], so a value of another
-                                // type makes the cast throw.
-                                tmpInstalledProtocols = (String[])protocolsKey.GetValue("ProtocolsInUse", installedProtocolsDefaults);
+                                // A value of another type than a multi-string keeps the defaults.
+                                tmpInstalledProtocols = protocolsKey.GetValue("ProtocolsInUse", installedProtocolsDefaults) as String[] ?? installedProtocolsDefaults;
                             }
                         }
                     }
