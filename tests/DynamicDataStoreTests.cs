@@ -21,6 +21,19 @@ namespace WorkstationAgent.Tests
             return workerId;
         }
 
+        /// <summary>A listener that records each event's type and key element, then sets done.</summary>
+        private static DataStoreEventHandler Recorder(List<string> heard, AutoResetEvent done)
+        {
+            return delegate(DataStoreEventArgs args)
+            {
+                lock (heard)
+                {
+                    heard.Add(args.Type + " " + args.EventKeyElement);
+                }
+                done.Set();
+            };
+        }
+
         [Fact]
         public void WorkerDataIsQueriedByPatternAndDeleted()
         {
@@ -53,14 +66,7 @@ namespace WorkstationAgent.Tests
             DataStore store = DataStore.Instance;
             var heard = new List<string>();
             var done = new AutoResetEvent(false);
-            DataStoreEventHandler handler = delegate(DataStoreEventArgs args)
-            {
-                lock (heard)
-                {
-                    heard.Add(args.Type + " " + args.EventKeyElement);
-                }
-                done.Set();
-            };
+            DataStoreEventHandler handler = Recorder(heard, done);
             store.AddWorkerEventListener("Session.*.State", handler, 1, null);
             try
             {
@@ -87,14 +93,7 @@ namespace WorkstationAgent.Tests
             DataStore store = DataStore.Instance;
             var heard = new List<string>();
             var done = new AutoResetEvent(false);
-            DataStoreEventHandler handler = delegate(DataStoreEventArgs args)
-            {
-                lock (heard)
-                {
-                    heard.Add(args.Type + " " + args.EventKeyElement);
-                }
-                done.Set();
-            };
+            DataStoreEventHandler handler = Recorder(heard, done);
             store.AddWorkerEventListener("Session.*", handler, 1, null);
             try
             {
