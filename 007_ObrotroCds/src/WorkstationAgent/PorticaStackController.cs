@@ -742,8 +742,10 @@ namespace Obrotro.Cds.WorkstationAgent
                 }
                 
                 // The channel is closed only after the thread has stopped, so no new channel can
-                // be created afterwards.
+                // be created afterwards. It is dropped once closed, so a later Close, or the next
+                // Open's first attempt, does not close it again.
                 CloseWcfChannel(m_wcfChannel);
+                m_wcfChannel = null;
             }
 
             private void CloseWcfChannel(ICommunicationObject wcfClient)
