@@ -451,7 +451,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
             // Call local method to get the deleted worker info.
             IDataStoreEntity worker = GetWorkerWithReadLock(workerId, true);
 
-            return worker.GetData((DataKey)key);
+            return worker.GetData(key);
         }
 
         /// <summary>

@@ -80,7 +80,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
             // Capacity 1, because a key holds no wildcard and can reach at most one node.
             IDictionary<String, Object> match = new Dictionary<String, Object>(1);
             // A key is a query.
-            Query((DataQuery)key, 0, match);
+            Query(key, 0, match);
             // The indexer throws KeyNotFoundException when the key reaches no node, so a missing
             // key is reported as an exception and not as null.
             return match[key.ToString()];
@@ -109,9 +109,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
 
             // Fill in the event handlers - doing this later helps us to avoid locking the dictionary of event handlers longer 
             // than absolutely required.
-            ICollection<EventEntry> realEventEntries = FillInEventHandlers(eventHandlers, eventEntries);
-
-            return realEventEntries;
+            return FillInEventHandlers(eventHandlers, eventEntries);
         }
 
         /// <summary>
@@ -263,7 +261,6 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
             ++level;
 
             DataTree child;
-            bool found;
             // A part holding "*" visits every child; any named alternatives in that part are then
             // skipped, so a child is visited once.
             if (part.Matches("*"))
@@ -279,8 +276,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
                 // skipped without error.
                 foreach (String key in part)
                 {
-                    found = Children.TryGetValue(key, out child);
-                    if (found)
+                    if (Children.TryGetValue(key, out child))
                     {
                         child.Query(dataQuery, level, matches); 
                     }
@@ -347,7 +343,6 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
 
             // Recurse...
             ++level;
-            bool wildStarExists;
             foreach (KeyValuePair<String, IList<DataEntry>> nextLevelDataEntry in nextLevelDataEntries)
             {
                 // Look up the event queries involving event keys that hash transparently from here on.
@@ -359,8 +354,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
                     nextLevelEventQueries.TryGetValue(nextLevelDataEntry.Key, out nextEventQueriesList);
                     // Include wildcard queries in search (if they exist).
                     List<DataQuery> wildStarList;
-                    wildStarExists = nextLevelEventQueries.TryGetValue("*", out wildStarList);
-                    if (wildStarExists)
+                    if (nextLevelEventQueries.TryGetValue("*", out wildStarList))
                     {
                         if (nextEventQueriesList == null)
                         {
@@ -594,8 +588,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
                     queriesByNextLevel.TryGetValue(child.Key, out nextEventQueriesList);
                     // Include wildcard queries in search (if they exist).
                     List<DataQuery> wildStarList;
-                    bool wildStarExists = queriesByNextLevel.TryGetValue("*", out wildStarList);
-                    if (wildStarExists)
+                    if (queriesByNextLevel.TryGetValue("*", out wildStarList))
                     {
                         if (nextEventQueriesList == null)
                         {
@@ -630,19 +623,16 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
         /// <returns>True if the child was newly created, false if it already existed.</returns>
         private bool FindOrCreateChildNode(String name, out DataTree child)
         {
-            bool wasNewlyCreated = false;
-            // TryGetValue returns true when the child exists; the variable is inverted on return
-            // to mean "created".
-            wasNewlyCreated = Children.TryGetValue(name, out child);
-            if (!wasNewlyCreated)
+            bool childExists = Children.TryGetValue(name, out child);
+            if (!childExists)
             {
                 // Children of the root take the bare name, with no leading dot; deeper nodes join
                 // with ".".
-                DataKey childKey = (DataKey)(ROOT_KEY == m_key.ToString() ? name : m_key + "." + name);
+                DataKey childKey = ROOT_KEY == m_key.ToString() ? name : m_key + "." + name;
                 child = new DataTree(childKey);
                 Children.Add(name, child);
             }
-            return !wasNewlyCreated;
+            return !childExists;
         }
 
         /// <summary>

@@ -73,7 +73,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
             
             m_workerId = workerId;
             // The root is given ROOT_KEY so child keys begin without a leading dot.
-            m_data = new DataTree((DataKey)DataTree.ROOT_KEY);
+            m_data = new DataTree(DataTree.ROOT_KEY);
             m_readWriteLock = new ReaderWriterLock();
             m_pendingEvents = new WorkerEventsCollection();
         }
@@ -134,9 +134,8 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
         /// <param name="eventHandlers">The event handlers registered against this worker, needed to match against keys and generate events.</param>
         public void DeleteData(DataKey key, IDictionary<DataQuery, DataStoreEventHandler> eventHandlers)
         {
-            // -1 waits without a timeout; the tree is not thread-safe, so every change is made
-            // under the writer lock.
-            m_readWriteLock.AcquireWriterLock(-1);
+            // The tree is not thread-safe, so every change is made under the writer lock.
+            m_readWriteLock.AcquireWriterLock(Timeout.Infinite);
             try
             {
                 if (!m_isDisposed)
@@ -164,7 +163,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
         /// <param name="eventHandlers">The event handlers registered against this worker, needed to match against keys and generate events.</param>
         public void UpdateData(IList<DataEntry> data, IDictionary<DataQuery, DataStoreEventHandler> eventHandlers)
         {
-            m_readWriteLock.AcquireWriterLock(-1);
+            m_readWriteLock.AcquireWriterLock(Timeout.Infinite);
             try
             {
                 // Changes to a disposed entity are dropped silently, while reads throw
@@ -189,7 +188,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
         /// <returns>The object associated with the key.</returns>
         public Object GetData(DataKey key)
         {
-            m_readWriteLock.AcquireReaderLock(-1);
+            m_readWriteLock.AcquireReaderLock(Timeout.Infinite);
             try
             {
                 // Don't return data on deleted workers.
@@ -213,7 +212,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
         /// <returns>A dictionary of strings (keys) to objects (values) representing data request matches.</returns>  
         public IDictionary<String, Object> QueryData(DataQuery dataQuery)
         {
-            m_readWriteLock.AcquireReaderLock(-1);
+            m_readWriteLock.AcquireReaderLock(Timeout.Infinite);
             try
             {
                 // Don't return data on deleted workers.
@@ -235,7 +234,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
         /// <param name="eventHandlers">The list of event handlers for the worker.</param>
         public void Delete(IDictionary<DataQuery, DataStoreEventHandler> eventHandlers)
         {
-            m_readWriteLock.AcquireWriterLock(-1);
+            m_readWriteLock.AcquireWriterLock(Timeout.Infinite);
             try
             {
                 if (!m_isDisposed)
@@ -265,7 +264,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
         {
             bool readyToDispose = false;
 
-            m_readWriteLock.AcquireReaderLock(-1);
+            m_readWriteLock.AcquireReaderLock(Timeout.Infinite);
             try
             {
                 if (m_isDeleted)
@@ -395,7 +394,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
         /// </summary>
         public void AcquireReaderLock()
         {
-            m_readWriteLock.AcquireReaderLock(-1);
+            m_readWriteLock.AcquireReaderLock(Timeout.Infinite);
         }
 
         /// <summary>
@@ -403,7 +402,7 @@ namespace Obrotro.Cds.CdsController.DynamicDataStore
         /// </summary>
         public void AcquireWriterLock()
         {
-            m_readWriteLock.AcquireWriterLock(-1);
+            m_readWriteLock.AcquireWriterLock(Timeout.Infinite);
         }
 
         /// <summary>
