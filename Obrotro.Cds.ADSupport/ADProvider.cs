@@ -18,7 +18,7 @@ namespace Obrotro.Cds.ADSupport
         /// <summary>
         /// Chars that are not allowed in the NETBIOS account name of a group.
         /// </summary>
-        private static readonly List<char> invalidNetBoisChars = new List<char>(new char[] { '<', ':', '?', '\\', '"', '>', '/', '*', '|', ' ' });
+        private static readonly List<char> invalidNetBiosChars = new List<char>(new char[] { '<', ':', '?', '\\', '"', '>', '/', '*', '|', ' ' });
 
         protected IADFarm m_farm;
         public IADFarm Farm
@@ -763,7 +763,7 @@ namespace Obrotro.Cds.ADSupport
                     // Any other directory error is reported as Failure and rethrown. The matching
                     // code is treated as a rerun, so the existing OU is reused rather than
                     // failing.
-                    if (e.ErrorCode != unchecked((int)0x80071392)) // "OU already exists" error code
+                    if (e.ErrorCode != ADSupportConstants.ObjectAlreadyExists) // "OU already exists" error code
                     {
                         progressCallback(ProgressAction.Failure, string.Empty);
                         throw;
@@ -908,8 +908,7 @@ namespace Obrotro.Cds.ADSupport
 
                 try
                 {
-                    string objectDN = null;
-                    objectDN = FindObjectDN(existingServersGroupGuid);
+                    string objectDN = FindObjectDN(existingServersGroupGuid);
                     Callback(progressCallback, ProgressAction.DefaultOverridden, objectDN);
                     Callback(progressCallback, ProgressAction.Success, "CN=Controllers");
                 }
@@ -957,12 +956,12 @@ namespace Obrotro.Cds.ADSupport
                     StringBuilder stripped = new StringBuilder();
                     foreach (char c in name)
                     {
-                        if (!invalidNetBoisChars.Contains(c)) { stripped.Append(c); }
+                        if (!invalidNetBiosChars.Contains(c)) { stripped.Append(c); }
                     }
 
                     string saneName = stripped.ToString();
 
-                    string netbisName = saneName;
+                    string netbiosName = saneName;
 
                     // The loop leaves on the first successful commit. Any other error, or the
                     // name-exists code on the fifth pass, is reported as Failure and rethrown.
@@ -970,13 +969,11 @@ namespace Obrotro.Cds.ADSupport
                     {
                         try
                         {
-                            Log.TraceMsg("Attempt: {0}. NETBIOS: {1}...", i, netbisName);
-                            controllersGroup.Properties["sAMAccountName"].Value = netbisName;
-                            // The value 0x80000002 is ADS_GROUP_TYPE_SECURITY_ENABLED (0x80000000)
-                            // ORed with ADS_GROUP_TYPE_GLOBAL_GROUP (0x00000002), which makes a
-                            // global security group. It needs unchecked because 0x80000002 is
-                            // above int.MaxValue and only fits as a negative int.
-                            controllersGroup.Properties["groupType"].Value = unchecked((int)0x80000002);
+                            Log.TraceMsg("Attempt: {0}. NETBIOS: {1}...", i, netbiosName);
+                            controllersGroup.Properties["sAMAccountName"].Value = netbiosName;
+                            // ADS_GROUP_TYPE_SECURITY_ENABLED (0x80000000) ORed with
+                            // ADS_GROUP_TYPE_GLOBAL_GROUP (0x00000002) makes a global security group.
+                            controllersGroup.Properties["groupType"].Value = ADSupportConstants.GlobalSecurityGroupType;
                             controllersGroup.CommitChanges();
 
                             Log.TraceMsg("Servers Group saved");
@@ -984,11 +981,11 @@ namespace Obrotro.Cds.ADSupport
                         }
                         catch (DirectoryServicesCOMException e)
                         {
-                            if (e.ErrorCode == unchecked((int)0x80071392) &&
+                            if (e.ErrorCode == ADSupportConstants.ObjectAlreadyExists &&
                                 i != 5)  // "name already exists" error code
                             {
                                 Log.TraceMsg("NETBIOS name already exists - trying again");
-                                netbisName = GenerateAccountName(saneName);
+                                netbiosName = GenerateAccountName(saneName);
                             }
                             else
                             {
@@ -1007,13 +1004,13 @@ namespace Obrotro.Cds.ADSupport
                     // the DACL is read and written back, and the owner, group and SACL are left
                     // alone.
                     controllersGroup.Options.SecurityMasks = SecurityMasks.Dacl;
-                    ActiveDirectoryAccessRule controllersGroupEveryoneRule = new ActiveDirectoryAccessRule(
+                    ActiveDirectoryAccessRule currentUserWriteRule = new ActiveDirectoryAccessRule(
                         WindowsIdentity.GetCurrent().User,
                         ActiveDirectoryRights.WriteProperty,
                         AccessControlType.Allow);
                     // Grants WriteProperty on the new group to the account running this code,
                     // identified by its SID.
-                    controllersGroup.ObjectSecurity.AddAccessRule(controllersGroupEveryoneRule);
+                    controllersGroup.ObjectSecurity.AddAccessRule(currentUserWriteRule);
                     #endregion
                     Log.TraceMsg("Saving group...");
                     controllersGroup.CommitChanges();
@@ -1061,9 +1058,7 @@ namespace Obrotro.Cds.ADSupport
             // without a ControllersGroupGuid value.
             IRegistryKey configuration = new Win32Registry().LocalMachine.OpenSubKey("Software\\Obrotro\\ADConfig");
 
-            // The cast to object makes this a plain reference check, so any == operator defined
-            // for IRegistryKey is bypassed.
-            if ((object)configuration == null) return null;
+            if (configuration == null) return null;
 
             // A value stored as something other than a string throws InvalidCastException here.
             return (string)configuration.GetValue("ControllersGroupGuid");
@@ -1316,12 +1311,12 @@ namespace Obrotro.Cds.ADSupport
             // A non-null registry GUID must be parseable, or new Guid throws FormatException. It
             // must also name a bindable object, or the farm is cleared and InvalidBaseOUStructure
             // is thrown.
-            string whatsTheGuid = GetServersGroupGuid();
+            string serversGroupGuid = GetServersGroupGuid();
 
-            if (whatsTheGuid != null)
+            if (serversGroupGuid != null)
             {
-                // whatsTheGuid is the object guid of our advanced security group
-                DirectoryEntry serversGroup = BindToObject(new Guid(whatsTheGuid));
+                // serversGroupGuid is the object guid of our advanced security group
+                DirectoryEntry serversGroup = BindToObject(new Guid(serversGroupGuid));
                 if (serversGroup == null)
                 {
                     m_farm = null;
