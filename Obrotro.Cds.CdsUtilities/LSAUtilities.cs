@@ -87,10 +87,10 @@ namespace Obrotro.Cds.CdsUtilities
             {
                 // This runs on both success and failure after the connect. A failure to deregister
                 // is only logged, so it never hides an exception already being thrown.
-                NTSTATUS status2 = Win32API.LsaDeregisterLogonProcess(lsa);
-                if (status2 != NTSTATUS.STATUS_SUCCESS)
+                NTSTATUS deregisterStatus = Win32API.LsaDeregisterLogonProcess(lsa);
+                if (deregisterStatus != NTSTATUS.STATUS_SUCCESS)
                 {
-                    Log.TraceErr("Failed to close connection to LSA, status = {0}", status2);
+                    Log.TraceErr("Failed to close connection to LSA, status = {0}", deregisterStatus);
                 }
             }
         }

@@ -40,7 +40,7 @@ namespace Obrotro.Cds.CdsUtilities
         /// </summary>
         /// <param name="timerName">The name of the timer instance.</param>
         public PrivateThreadTimer(string timerName)
-            : this(timerName, -1)
+            : this(timerName, Timeout.Infinite)
         {
         }
 
@@ -169,11 +169,11 @@ namespace Obrotro.Cds.CdsUtilities
             set
             {
                 m_interval = value;
-                // Any negative value becomes -1, the value WaitOne treats as infinite; for
-                // example, -500 is stored as -1. A new value takes effect from the next wait.
+                // Any negative value becomes Timeout.Infinite (-1), which WaitOne treats as
+                // infinite; for example, -500 is stored as -1. A new value takes effect from the next wait.
                 if (m_interval < 0)
                 {
-                    m_interval = -1;
+                    m_interval = Timeout.Infinite;
                 }
             }
         }

@@ -100,7 +100,7 @@ namespace Obrotro.Cds.CdsUtilities
             }
 
             IList<string[]> values = new List<string[]>();
-            bool flag = true;
+            bool allValuesFound = true;
             // The collection is all or nothing: if any value is missing, nothing is written, and
             // the document is never half-populated from the registry.
             foreach (RegistryKeyXmlPathStruct structure in regKeyXmlPathCollection)
@@ -108,21 +108,21 @@ namespace Obrotro.Cds.CdsUtilities
                 string[] value = this.GetRegistryValue(structure.RegistryKeyPath, structure.XmlNodeValueType);
                 if (value == null)
                 {
-                    flag = false;
+                    allValuesFound = false;
                     break;
                 }
                 values.Add(value);
             }
 
-            if (flag)
+            if (allValuesFound)
             {
-                int cnt = 0;
+                int index = 0;
                 foreach (RegistryKeyXmlPathStruct structure in regKeyXmlPathCollection)
                 {
-                    // values[cnt] lines up with the structure of the same index, because both
+                    // values[index] lines up with the structure of the same index, because both
                     // loops walk the same array in the same order.
-                    CreateTheElements(doc, xmlElemUtility, structure, values[cnt]);
-                    cnt++;
+                    CreateTheElements(doc, xmlElemUtility, structure, values[index]);
+                    index++;
                 }
             }
         }
@@ -235,7 +235,7 @@ namespace Obrotro.Cds.CdsUtilities
                                     // array; any other object is written through ToString.
                                     if (regObj != null)
                                     {
-                                        string regObjStr = System.Text.Encoding.Unicode.GetString((byte[])registryObj);
+                                        string regObjStr = System.Text.Encoding.Unicode.GetString(regObj);
                                         registryValues = regObjStr.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
                                     }
                                     else

@@ -383,10 +383,10 @@ namespace Obrotro.Cds.CdsUtilities
                 wokeWith = WaitHandle.WaitAny(waitObjects, timeout, false);
             } while (wokeWith == WaitHandle.WaitTimeout); // Loop back into the wait if we wake on the timeout
 
-            bool watched = (wokeWith == waitWakeChange);
+            bool changed = (wokeWith == waitWakeChange);
             changeEvent.Close();
-            Log.TraceEntryExit("WaitForKeyValuesChange exit for registry key '{0}', result {1}", keyName, watched);
-            return watched;
+            Log.TraceEntryExit("WaitForKeyValuesChange exit for registry key '{0}', result {1}", keyName, changed);
+            return changed;
         }
 
         #endregion

@@ -191,16 +191,15 @@ namespace Obrotro.Cds.CdsUtilities.EventLogManagement
                 }
 
                 // can't pass a timespan representing > ~33 years, default to sleeping indefinetly.
-                int timeToSleepComparableValue;
+                int timeToSleepMs;
                 if (timeToSleep.TotalMilliseconds > Int32.MaxValue)
                 {
-                    // -1 means an infinite wait in the WaitHandle API, so only the due event can
-                    // wake the thread.
-                    timeToSleepComparableValue = -1;
+                    // An infinite wait, so only the due event can wake the thread.
+                    timeToSleepMs = Timeout.Infinite;
                 }
                 else
                 {
-                    timeToSleepComparableValue = (int)timeToSleep.TotalMilliseconds;
+                    timeToSleepMs = (int)timeToSleep.TotalMilliseconds;
                 }
 
 
@@ -208,7 +207,7 @@ namespace Obrotro.Cds.CdsUtilities.EventLogManagement
                 // Since WaitOne can spuriously return, this method may return when there are further
                 // tasks to process, so we have to check back in the list again, and if the workItemDueEvent is
                 // false, then sleep for the remaining amount of time.
-                this.m_timerFactory.SignalAndWait(m_threadSleepingEvent, m_workItemDueEvent, timeToSleepComparableValue);
+                this.m_timerFactory.SignalAndWait(m_threadSleepingEvent, m_workItemDueEvent, timeToSleepMs);
             }
         }
         #endregion
