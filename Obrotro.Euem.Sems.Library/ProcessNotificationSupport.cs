@@ -248,17 +248,17 @@ namespace Obrotro.Euem.Sems.Library
                                     // characters, and the string below drops the last one, the
                                     // null. A zero length would make the string length negative
                                     // and throw.
-                                    int pathLenBytes = reader.ReadInt16() / 2;
-                                    char[] pathChars = reader.ReadChars(pathLenBytes);
+                                    int pathLenChars = reader.ReadInt16() / 2;
+                                    char[] pathChars = reader.ReadChars(pathLenChars);
                                     // The trailing null character is left out of the path here.
-                                    string path = new string(pathChars, 0, pathLenBytes-1);
+                                    string path = new string(pathChars, 0, pathLenChars-1);
                                     trace.WriteLine(SemsTraceComponent.ProcessNotification, 
                                         SemsTraceMetric.NotMetricRelated,
                                         "Driver notified process {0} started, parent {1}, path {2} (len {3})", 
                                         procId, 
                                         parentProcId,
                                         path,
-                                        pathLenBytes-1);
+                                        pathLenChars-1);
                                     try
                                     {
                                         // The tree is locked because the reader thread changes it
@@ -425,7 +425,7 @@ namespace Obrotro.Euem.Sems.Library
                 memStream = new MemoryStream();
                 writer = new BinaryWriter(memStream);
                 // The registration request is a single 32-bit integer with the value 1.
-                writer.Write((int)1);
+                writer.Write(1);
                 deviceSupport.IOControl(stream, CtlCode(RM_PN_DRIVER_ID, IDX_REGISTER_FOR_NOTIFICATIONS, METHOD_BUFFERED, FILE_ANY_ACCESS), memStream.ToArray(), null);
             }
             try
