@@ -849,7 +849,7 @@ namespace Obrotro.Cds.WorkstationAgent
             
             if (workerStateCache != null && workerStateCache.Launcher != null)
             {
-                ((IDisposable)workerStateCache.Launcher).Dispose();
+                workerStateCache.Launcher.Dispose();
                 workerStateCache.Launcher = null;
             }
 

@@ -176,9 +176,8 @@ namespace Obrotro.Cds.WorkstationAgent
                         {
                             Log.TraceMsg("Launch Expiration Timeout: {0}", request.Timeout);
                             // Timeout is in milliseconds, so 60000 expires the launch after 60 s.
-                            // A period of -1 ms is the System.Threading value for no repeat, so
-                            // the timer fires once.
-                            expiryTimer = timerFactory.CreateTimer(LaunchExpiryCallback, null, TimeSpan.FromMilliseconds(request.Timeout), TimeSpan.FromMilliseconds(-1));
+                            // A period of ITimer.Never means no repeat, so the timer fires once.
+                            expiryTimer = timerFactory.CreateTimer(LaunchExpiryCallback, null, TimeSpan.FromMilliseconds(request.Timeout), ITimer.Never);
                         }
                         try
                         {
@@ -527,7 +526,7 @@ namespace Obrotro.Cds.WorkstationAgent
                 // waiting for this answer.
                 if (vReply.ValidateResult == ValidateResult.Deny && currentRequest != null)
                 {
-                    expiryTimer = timerFactory.CreateTimer(LaunchExpiryCallback, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(-1));
+                    expiryTimer = timerFactory.CreateTimer(LaunchExpiryCallback, null, TimeSpan.Zero, ITimer.Never);
                 }
                 // On a successful validation, the controller may provide some policy
                 // We need to apply this to the keys under the SessionSettings section 

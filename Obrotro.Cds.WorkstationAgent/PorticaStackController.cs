@@ -300,7 +300,7 @@ namespace Obrotro.Cds.WorkstationAgent
 
                         ProtocolSession session = new ProtocolSession();
                         session.Id = m_currentSessionId;
-                        validationResult = m_stackManager.ValidateConnection(m_protocolStackToken, session, (string)null, clientDetails);
+                        validationResult = m_stackManager.ValidateConnection(m_protocolStackToken, session, null, clientDetails);
                     }
 
                     // Only "Deny", in any letter case, rejects. Any other ValidateResult,
@@ -441,9 +441,10 @@ namespace Obrotro.Cds.WorkstationAgent
                 // Now wait for an event if timeout is non-zero. 0 timeout means return right away to the caller, no need to wait for the actual disconnection
                 if ((m_disconnectedEvent != null) && (timeout.TotalMilliseconds != 0))
                 {
-                    // TimeSpan.MaxValue maps to -1, which makes WaitOne wait without limit. Any
-                    // other value is cast to whole milliseconds, for example 30 s becomes 30000.
-                    Int32 timeInMS = (timeout == TimeSpan.MaxValue) ? -1 : (Int32) timeout.TotalMilliseconds;
+                    // TimeSpan.MaxValue maps to Timeout.Infinite, which makes WaitOne wait without
+                    // limit. Any other value is cast to whole milliseconds, for example 30 s becomes
+                    // 30000.
+                    Int32 timeInMS = (timeout == TimeSpan.MaxValue) ? Timeout.Infinite : (Int32) timeout.TotalMilliseconds;
                     // m_disconnectedEvent is a ManualResetEvent. NotifyNewState sets it on
                     // "Disconnected" and resets it on any other state, so a session that is
                     // already disconnected returns at once.

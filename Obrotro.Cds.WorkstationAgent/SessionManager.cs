@@ -63,7 +63,7 @@ namespace Obrotro.Cds.WorkstationAgent
                         // zero passes a zero timeout.
                         controller.Disconnect(
                             sessionId,
-                            (sessions.MaximumWaitTime >= 0) ? TimeSpan.FromMilliseconds((double)sessions.MaximumWaitTime) : TimeSpan.MaxValue);
+                            (sessions.MaximumWaitTime >= 0) ? TimeSpan.FromMilliseconds(sessions.MaximumWaitTime) : TimeSpan.MaxValue);
                     });
             }
             catch (Exception e)
@@ -95,7 +95,7 @@ namespace Obrotro.Cds.WorkstationAgent
                     {
                         controller.LogOff(
                             sessionId,
-                            (sessions.MaximumWaitTime >= 0) ? TimeSpan.FromMilliseconds((double)sessions.MaximumWaitTime) : TimeSpan.MaxValue);
+                            (sessions.MaximumWaitTime >= 0) ? TimeSpan.FromMilliseconds(sessions.MaximumWaitTime) : TimeSpan.MaxValue);
                     });
             }
             catch (Exception e)
@@ -137,7 +137,7 @@ namespace Obrotro.Cds.WorkstationAgent
                             message.Title,
                             message.Text,
                             message.Style,
-                            (sessions.MaximumWaitTime >= 0) ? TimeSpan.FromMilliseconds((double)sessions.MaximumWaitTime) : TimeSpan.MaxValue);
+                            (sessions.MaximumWaitTime >= 0) ? TimeSpan.FromMilliseconds(sessions.MaximumWaitTime) : TimeSpan.MaxValue);
                     });
             }
             catch (Exception e)
@@ -233,7 +233,7 @@ namespace Obrotro.Cds.WorkstationAgent
             {
                 // Negative waits without limit; positive is a limit in milliseconds for the whole
                 // batch, not per session.
-                thread.Join((sessions.MaximumWaitTime < 0) ? -1 : sessions.MaximumWaitTime);
+                thread.Join((sessions.MaximumWaitTime < 0) ? Timeout.Infinite : sessions.MaximumWaitTime);
             }
 
             Reply reply = new Reply();

@@ -788,7 +788,7 @@ namespace Obrotro.Cds.WorkstationAgent
             while (m_annoyanceProfile != null)
             {
                 // Only set this if we have an annoyance profile
-                int eventInterval = -1;
+                int eventInterval = Timeout.Infinite;
                 lock (m_annoyanceLock)
                 {
                     // The annoyance profile may have been deleted between the while test and us entering the m_annoyanceLock.
@@ -1095,8 +1095,6 @@ namespace Obrotro.Cds.WorkstationAgent
             Log.TraceEntryExit("LoadProtocolAssembly - entry");
 
             IProtocolStack protocolStackInstance = null;
-
-            protocolStackInstance = null;
 
             if (string.IsNullOrEmpty(protocolName))
             {

@@ -297,8 +297,7 @@ namespace Obrotro.Cds.WorkstationAgent
                     m_queries.Values.CopyTo(requests, 0);
                 }
 
-                // The -1 value is always overwritten below.
-                int timeout = -1;
+                int timeout;
 
                 DateTime currentTime = m_timerFactory.Now;
 
