@@ -169,17 +169,17 @@ namespace Obrotro.Cds.WorkstationAgent
             stateSb.Append(".(");
             // The flag is set after the first name is appended, so the separator only goes between
             // names and never leads.
-            bool first = false;
+            bool separatorNeeded = false;
             foreach (string str in new[] {"DesktopId", "ProductLicenseName", "ProductEdition", "LicensingModel",
                 "LicenseBurnInDate", "HasValidLicense", "LicenseServerName", "LicenseServerPort",
                 "DesktopGroup", "FarmName", "DesktopGroupId", "FarmId", "Protocol"})
             {
-                if (first)
+                if (separatorNeeded)
                 {
                     stateSb.Append("|");
                 }
                 stateSb.Append(str);
-                first = true;
+                separatorNeeded = true;
             }
             stateSb.Append(")");
             return stateSb.ToString();
@@ -606,11 +606,11 @@ namespace Obrotro.Cds.WorkstationAgent
                 }
 
                 WindowsIdentity identity = WindowsIdentity.GetCurrent();
-                var NetworkServiceSid = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null);
+                var networkServiceSid = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null);
 
                 // The agent only runs as NetworkService. Under any other account it logs an error
                 // and stops before creating components or the startup thread.
-                if (!identity.User.Equals(NetworkServiceSid))
+                if (!identity.User.Equals(networkServiceSid))
                 {
                     m_eventLogManager.DetectedError("AgentStartUpErrors", NTEventLog.EventId.CdsEventWorkerAgentWrongUserAccount, identity.Name);
                     Stop();
@@ -1068,7 +1068,7 @@ namespace Obrotro.Cds.WorkstationAgent
 
                 var workerStateDictionary = workerStateCache.QueryData(WorkerStateCacheQuery);
 
-                var outSeenSet = new Dictionary<string, bool>();
+                var seenNames = new Dictionary<string, bool>();
 
                 // Opened for writing. If the subkey is missing the result is null, and the first
                 // use throws out of the handler.
@@ -1140,7 +1140,7 @@ namespace Obrotro.Cds.WorkstationAgent
                             Log.TraceMsg("setting registry state entry '{0}' to '{1}'", vName, value);
                             // Recorded before the write, so an entry whose write fails is still
                             // counted as seen and its old value is not deleted.
-                            outSeenSet[vName] = true;
+                            seenNames[vName] = true;
                             stateKey.SetValue(vName, value, vKind);
                         }
                         catch (Exception e1)
@@ -1155,7 +1155,7 @@ namespace Obrotro.Cds.WorkstationAgent
                             "LicenseBurnInDate", "HasValidLicense", "LicenseServerName", "LicenseServerPort",
                             "DesktopGroupName", "FarmName", "DesktopGroupId", "FarmId", "Protocol"})
                     {
-                        if (!outSeenSet.ContainsKey(dataName))
+                        if (!seenNames.ContainsKey(dataName))
                         {
                             try
                             {

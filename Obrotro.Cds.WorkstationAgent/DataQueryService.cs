@@ -82,18 +82,18 @@ namespace Obrotro.Cds.WorkstationAgent
 
                     // A single property name can yield several key/value pairs; for example, a
                     // wildcard can match one entry per session.
-                    IDictionary<string, object> dict = cache.QueryData(property);
-                    foreach (KeyValuePair<string, object> coll in dict)
+                    IDictionary<string, object> matches = cache.QueryData(property);
+                    foreach (KeyValuePair<string, object> match in matches)
                     {
                         // Null values are dropped here, because a null value in the reply marks a
                         // deleted property further down.
-                        if (coll.Value != null)
+                        if (match.Value != null)
                         {
-                            KeyValuePair<string, string> newColl = new KeyValuePair<string, string>(
-                                coll.Key,
-                                Convert.ToString(coll.Value, CultureInfo.InvariantCulture));
-                            reply.Properties.Add(newColl);
-                            Log.TraceMsg("          {0} : {1}", newColl.Key, newColl.Value);
+                            KeyValuePair<string, string> replyProperty = new KeyValuePair<string, string>(
+                                match.Key,
+                                Convert.ToString(match.Value, CultureInfo.InvariantCulture));
+                            reply.Properties.Add(replyProperty);
+                            Log.TraceMsg("          {0} : {1}", replyProperty.Key, replyProperty.Value);
                         }
                     }
                 }
@@ -114,11 +114,11 @@ namespace Obrotro.Cds.WorkstationAgent
                         Log.TraceMsg("Found previously registered persistent request, reading deleted properties which have not been sent to the data sink service");
                         foreach (String deletedProperty in pendingRequest.PropertiesRemoved)
                         {
-                            KeyValuePair<string, string> newColl = new KeyValuePair<string, string>(
+                            KeyValuePair<string, string> replyProperty = new KeyValuePair<string, string>(
                                 deletedProperty,
                                 null);
-                            reply.Properties.Add(newColl);
-                            Log.TraceMsg("          {0} : Deleted", newColl.Key);
+                            reply.Properties.Add(replyProperty);
+                            Log.TraceMsg("          {0} : Deleted", replyProperty.Key);
                         }
 
                         // Remove the newly added properties so that they will not be added to the next change notification

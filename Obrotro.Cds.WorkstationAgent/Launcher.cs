@@ -295,11 +295,11 @@ namespace Obrotro.Cds.WorkstationAgent
             {
                 if (currentRequest != null)
                 {
-                    bool oktoaccept = true;
+                    bool okToAccept = true;
                     if (currentRequest.BrokeringToken != request.BrokeringToken)
                     {
                         Log.TraceMsg("Rejecting new request as brokering token does not match");
-                        oktoaccept = false;
+                        okToAccept = false;
                     }
                     else
                     {
@@ -311,12 +311,12 @@ namespace Obrotro.Cds.WorkstationAgent
                             if (currentDeviceId != newDeviceId)
                             {
                                 Log.TraceMsg("Rejecting new request as device id does not match");
-                                oktoaccept = false;
+                                okToAccept = false;
                             }
                         }
                     }
 
-                    if (oktoaccept)
+                    if (okToAccept)
                     {
                         if (expiryTimer != null)
                         {

@@ -229,11 +229,11 @@ namespace Obrotro.Cds.WorkstationAgent
                     Log.TraceEntryExit("GetLicense requested by PortIca for null");
                 }
 
-                LicensingResult rtn = new LicensingResult();
-                rtn.IsLicensed = m_stackManager.LicenseRequest(m_protocolStackToken, m_currentSessionId);
+                LicensingResult licensingResult = new LicensingResult();
+                licensingResult.IsLicensed = m_stackManager.LicenseRequest(m_protocolStackToken, m_currentSessionId);
 
-                Log.TraceEntryExit("GetLicense returned, IsLicensed is {0}", rtn.IsLicensed);
-                return rtn;
+                Log.TraceEntryExit("GetLicense returned, IsLicensed is {0}", licensingResult.IsLicensed);
+                return licensingResult;
             }
             catch (Exception e)
             {
@@ -247,11 +247,11 @@ namespace Obrotro.Cds.WorkstationAgent
             {
                 Log.TraceEntryExit("PortIcaStackController.GetIcaPolicyConfig - entry ");
 
-                IcaConfig rtn = new IcaConfig();
-                rtn.Xml = m_stackManager.GetPolicyConfiguration(m_protocolStackToken, m_currentSessionId);
+                IcaConfig policyConfig = new IcaConfig();
+                policyConfig.Xml = m_stackManager.GetPolicyConfiguration(m_protocolStackToken, m_currentSessionId);
 
                 Log.TraceEntryExit("PortIcaStackController.GetIcaPolicyConfig - exit ");
-                return rtn;
+                return policyConfig;
             }
             catch (Exception e)
             {
@@ -378,7 +378,7 @@ namespace Obrotro.Cds.WorkstationAgent
         {
             Log.TraceEntryExit("PortIcaStackController.PrepareForConnection - entry");
 
-            ProtocolConnectionDetails rtn = new ProtocolConnectionDetails();
+            ProtocolConnectionDetails connectionDetails = new ProtocolConnectionDetails();
             List<ProtocolIPPortDetails> ipDetails = new List<ProtocolIPPortDetails>();
             // Listening is switched on first. If the service refuses, SetListening throws and no
             // connection details or token are produced.
@@ -396,11 +396,11 @@ namespace Obrotro.Cds.WorkstationAgent
                     ipDetails.Add(icaIpDetails);
                 }
 
-                rtn.IPDetails = ipDetails.ToArray();
+                connectionDetails.IPDetails = ipDetails.ToArray();
 
                 // Generate a connection token as a 128 bit guid. Most guids are 128 bits
                 m_localConnectionToken = Guid.NewGuid().ToString();
-                rtn.Token = m_localConnectionToken;
+                connectionDetails.Token = m_localConnectionToken;
             }
             catch (Exception e)
             {
@@ -412,7 +412,7 @@ namespace Obrotro.Cds.WorkstationAgent
             NotifyNewState(IcaStackStateEnum.icaStackStatePreparing);
 
             Log.TraceEntryExit("PortIcaStackController.PrepareForConnection - exit");
-            return rtn;
+            return connectionDetails;
         }
 
         public void CancelPrepareForConnection(string launchToken)

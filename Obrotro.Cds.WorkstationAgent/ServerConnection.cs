@@ -257,24 +257,24 @@ namespace Obrotro.Cds.WorkstationAgent
                 this.StopHeartbeat();
                 // Only a WCF proxy implementing IClientChannel is closed; any other channel object
                 // is left alone.
-                IClientChannel icc = this.m_channel as IClientChannel;
-                if (icc != null)
+                IClientChannel clientChannel = this.m_channel as IClientChannel;
+                if (clientChannel != null)
                 {
                     try
                     {
                         // Close can throw on a faulted channel or a timeout; Abort then releases
                         // it without the graceful handshake so Dispose does not throw.
-                        icc.Close();
+                        clientChannel.Close();
                     }
                     catch (CommunicationException e)
                     {
                         Log.TraceErr("Dispose of {0} failed: {1}", this.m_registrarLocation, e);
-                        icc.Abort();
+                        clientChannel.Abort();
                     }
                     catch (TimeoutException e)
                     {
                         Log.TraceErr("Dispose of {0} failed: {1}", this.m_registrarLocation, e);
-                        icc.Abort();
+                        clientChannel.Abort();
                     }
                 }
 

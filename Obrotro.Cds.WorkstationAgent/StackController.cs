@@ -1112,20 +1112,20 @@ namespace Obrotro.Cds.WorkstationAgent
 
             try
             {
-                Assembly REJIPlugInAssembly = Assembly.LoadFrom(assemblyFileSpec);
+                Assembly plugInAssembly = Assembly.LoadFrom(assemblyFileSpec);
 
                 Type[] paramTypes = { typeof(string), typeof(string) };
 
                 // GetTypes throws ReflectionTypeLoadException when any type fails to load. Its
                 // loader exceptions are logged below before the exception is rethrown.
-                Type[] tp = REJIPlugInAssembly.GetTypes();
+                Type[] plugInTypes = plugInAssembly.GetTypes();
 
-                foreach (Type pluginClass in tp)
+                foreach (Type pluginClass in plugInTypes)
                 {
                     // The entry point is the first type, in GetTypes order, with a public static
                     // ProtocolStart(string, string).
-                    MethodInfo REJIClassMethodToFound = pluginClass.GetMethod("ProtocolStart", BindingFlags.Static | BindingFlags.Public, null, paramTypes, null);
-                    if (null != REJIClassMethodToFound)
+                    MethodInfo protocolStartMethod = pluginClass.GetMethod("ProtocolStart", BindingFlags.Static | BindingFlags.Public, null, paramTypes, null);
+                    if (null != protocolStartMethod)
                     {
                         try
                         {
@@ -1133,7 +1133,7 @@ namespace Obrotro.Cds.WorkstationAgent
                             // The first argument is the stack-manager pipe address. The second is
                             // a per-protocol pipe address formed by appending the protocol name,
                             // and the client created below connects to that same address.
-                            bool initialized = (bool)REJIClassMethodToFound.Invoke(null, new object[] { "net.pipe://localhost/ObrotroIStackManagerEndPoint", "net.pipe://localhost/ObrotroProtocolEndPoint" + protocolName });
+                            bool initialized = (bool)protocolStartMethod.Invoke(null, new object[] { "net.pipe://localhost/ObrotroIStackManagerEndPoint", "net.pipe://localhost/ObrotroProtocolEndPoint" + protocolName });
                             // A false result, like finding no ProtocolStart, leaves the instance
                             // null, and AddStackInstance then throws ArgumentNullException.
                             if (initialized)
@@ -1154,9 +1154,9 @@ namespace Obrotro.Cds.WorkstationAgent
                     }
                 }
             }
-            catch (ReflectionTypeLoadException rtle)
+            catch (ReflectionTypeLoadException typeLoadException)
             {
-                Exception[] loaderExceptions = rtle.LoaderExceptions;
+                Exception[] loaderExceptions = typeLoadException.LoaderExceptions;
                 foreach (Exception e in loaderExceptions)
                 {
                     Log.TraceMsg("Loader Exception: {0}", e.Message);
@@ -1202,13 +1202,13 @@ namespace Obrotro.Cds.WorkstationAgent
                     m_protocolLoadCount++;
                     Log.TraceMsg("Plugin named {0} loaded successfully: version {1}", newProtocol.ProtocolStackName, newProtocol.ProtocolStackVersion);
                 }
-                catch (FaultException<ProtocolStackFault> ProtocolStackFaultException)
+                catch (FaultException<ProtocolStackFault> stackFaultException)
                 {
                     // A ProtocolStackFault unregisters the stack and is rethrown as
                     // OperationFailedException carrying the fault's message and reason.
                     m_protocolStacks.Remove(protocolName);
-                    Log.TraceMsg("Plugin named {0} obrotro.cds.protocolstack.ProtocolStackFault {1} - {2}", protocolName, ProtocolStackFaultException.Detail.Message, ProtocolStackFaultException.Detail.Reason);
-                    throw new OperationFailedException("ProtocolStackFault  " + ProtocolStackFaultException.Detail.Message + " : " + ProtocolStackFaultException.Detail.Reason);
+                    Log.TraceMsg("Plugin named {0} obrotro.cds.protocolstack.ProtocolStackFault {1} - {2}", protocolName, stackFaultException.Detail.Message, stackFaultException.Detail.Reason);
+                    throw new OperationFailedException("ProtocolStackFault  " + stackFaultException.Detail.Message + " : " + stackFaultException.Detail.Reason);
                 }
                 catch (Exception otherException)
                 {
@@ -1239,17 +1239,17 @@ namespace Obrotro.Cds.WorkstationAgent
 
             if (m_protocolStacks != null)
             {
-                foreach (ProtocolStackMember membr in m_protocolStacks.Values)
+                foreach (ProtocolStackMember member in m_protocolStacks.Values)
                 {
                     try
                     {
                         // Each stack is uninitialized separately, so one failure does not prevent
                         // the others. The map is cleared afterwards in either case.
-                        membr.ProtocolStack.Uninitialize();
+                        member.ProtocolStack.Uninitialize();
                     }
                     catch (Exception e)
                     {
-                        Log.TraceMsg("The stack {0} failed to Uninitialize - {1}", membr.ProtocolStackName, e);
+                        Log.TraceMsg("The stack {0} failed to Uninitialize - {1}", member.ProtocolStackName, e);
                     }
                 }
 

@@ -282,31 +282,31 @@ namespace Obrotro.Cds.WorkstationAgent
                     CheckForPolicyRegistryKey();
                     CheckForRegistryKey();
 
-                    string tmp = null;
+                    string controllerList = null;
                     if (policyRegistryKey != null)
                     {
-                        tmp = policyRegistryKey.GetValue("ListOfDDCs") as string;
+                        controllerList = policyRegistryKey.GetValue("ListOfDDCs") as string;
                     }
-                    if (string.IsNullOrEmpty(tmp) && registryKey != null)
+                    if (string.IsNullOrEmpty(controllerList) && registryKey != null)
                     {
-                        tmp = registryKey.GetValue("ListOfDDCs") as string;
+                        controllerList = registryKey.GetValue("ListOfDDCs") as string;
                     }
-                    if (string.IsNullOrEmpty(tmp))
+                    if (string.IsNullOrEmpty(controllerList))
                     {
                         return null;
                     }
 
-                    List<string> tmpList = new List<string>();
+                    List<string> controllers = new List<string>();
                     // Only spaces separate names. Runs of spaces produce no empty entries, and
                     // Trim strips other whitespace such as tabs at the ends, so "ddc1  ddc2\t"
                     // gives "ddc1" and "ddc2". A tab between two names leaves them as one entry,
                     // and duplicates are kept.
-                    foreach (string controllerName in tmp.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                    foreach (string controllerName in controllerList.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        tmpList.Add(controllerName.Trim());
+                        controllers.Add(controllerName.Trim());
                     }
                     
-                    hardCodedControllers = new ReadOnlyCollection<string>(tmpList);
+                    hardCodedControllers = new ReadOnlyCollection<string>(controllers);
                     // In current context ReadOnlyCollection only limit adding and removing elements from the collection, but
                     // cannot avoid the element in list being modified.
                 }
@@ -329,28 +329,28 @@ namespace Obrotro.Cds.WorkstationAgent
                     CheckForPolicyRegistryKey();
                     CheckForRegistryKey();
 
-                    string tmp = null;
+                    string sidList = null;
                     if (policyRegistryKey != null)
                     {
-                        tmp = policyRegistryKey.GetValue("ListOfSIDs") as string;
+                        sidList = policyRegistryKey.GetValue("ListOfSIDs") as string;
                     }
-                    if (string.IsNullOrEmpty(tmp) && registryKey != null)
+                    if (string.IsNullOrEmpty(sidList) && registryKey != null)
                     {
-                        tmp = registryKey.GetValue("ListOfSIDs") as string;
+                        sidList = registryKey.GetValue("ListOfSIDs") as string;
                     }
-                    if (string.IsNullOrEmpty(tmp))
+                    if (string.IsNullOrEmpty(sidList))
                     {
                         return null;
                     }
 
-                    List<string> tmpList = new List<string>();
+                    List<string> sids = new List<string>();
                     // Same space-only splitting as the controller list.
-                    foreach (string sid in tmp.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                    foreach (string sid in sidList.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        tmpList.Add(sid.Trim());
+                        sids.Add(sid.Trim());
                     }
                     
-                    hardCodedSids = new ReadOnlyCollection<string>(tmpList);
+                    hardCodedSids = new ReadOnlyCollection<string>(sids);
                     // In current context ReadOnlyCollection only limit adding and removing elements from the collection, but
                     // cannot avoid the element in list being modified.
                 }
@@ -474,7 +474,7 @@ namespace Obrotro.Cds.WorkstationAgent
                 // key is consulted.
                 if (installedProtocols == null)
                 {
-                    String[] tmpInstalledProtocols = installedProtocolsDefaults;
+                    String[] protocols = installedProtocolsDefaults;
 
                     CheckForRegistryKey();
                     if (registryKey != null)
@@ -484,13 +484,13 @@ namespace Obrotro.Cds.WorkstationAgent
                             if (protocolsKey != null)
                             {
                                 // A value of another type than a multi-string keeps the defaults.
-                                tmpInstalledProtocols = protocolsKey.GetValue("ProtocolsInUse", installedProtocolsDefaults) as String[] ?? installedProtocolsDefaults;
+                                protocols = protocolsKey.GetValue("ProtocolsInUse", installedProtocolsDefaults) as String[] ?? installedProtocolsDefaults;
                             }
                         }
                     }
                     // Copying into a new List means the cached wrapper never wraps the static
                     // defaults array itself.
-                    installedProtocols = new List<string>(tmpInstalledProtocols).AsReadOnly();
+                    installedProtocols = new List<string>(protocols).AsReadOnly();
                     // Return a read-only wrapper around the enumerated protocols from the registry
                 }
 
@@ -505,7 +505,7 @@ namespace Obrotro.Cds.WorkstationAgent
         {
             // Returns the empty string when the machine key, the Protocols subkey or the
             // protocol's own subkey is missing. Nothing is cached, so each call reopens the keys.
-            string tmpAssemblyFile = string.Empty;
+            string assemblyFile = string.Empty;
 
             CheckForRegistryKey();
             if (registryKey != null)
@@ -520,15 +520,15 @@ namespace Obrotro.Cds.WorkstationAgent
                             {
                                 // A direct cast, so an AssemblyFile value that is not a string
                                 // throws instead of leaving the empty string.
-                                tmpAssemblyFile = (string)protocolKey.GetValue("AssemblyFile");
+                                assemblyFile = (string)protocolKey.GetValue("AssemblyFile");
                             }
                         }
                     }
                 }
-                Log.TraceEntryExit("Installed protocol's ssembly file spec '{0}'", tmpAssemblyFile);
+                Log.TraceEntryExit("Installed protocol's ssembly file spec '{0}'", assemblyFile);
             }
 
-            return tmpAssemblyFile;
+            return assemblyFile;
         }
 
         /// <summary>
@@ -553,8 +553,7 @@ namespace Obrotro.Cds.WorkstationAgent
                     this.CheckForPolicyRegistryKey();
                     this.CheckForRegistryKey();
 
-                    int? value;
-                    value = null;
+                    int? value = null;
                     if (this.policyRegistryKey != null)
                     {
                         value = this.policyRegistryKey.GetValue(
@@ -986,8 +985,8 @@ namespace Obrotro.Cds.WorkstationAgent
             // Unknown sessions are ignored, and a null session throws from the dictionary.
             if (m_sessionToConfiguration.ContainsKey(session))
             {
-                bool bResult = m_sessionToConfiguration.Remove(session);
-                Log.TraceMsg("Success is <{1}> for the removal of PolicyConfiguration in the WorkerStateCache for session<{0}>.", session, bResult);
+                bool removed = m_sessionToConfiguration.Remove(session);
+                Log.TraceMsg("Success is <{1}> for the removal of PolicyConfiguration in the WorkerStateCache for session<{0}>.", session, removed);
             }
         }
 
@@ -1194,14 +1193,14 @@ namespace Obrotro.Cds.WorkstationAgent
         {
             get
             {
-                string ipAdd = string.Empty;
+                string hostName = string.Empty;
                 try
                 {
                     // An empty host name resolves the local machine, and the result's HostName is
                     // returned, not an address. Only SocketException is caught, turning it into an
                     // empty string. The lookup runs on every get.
                     IPHostEntry iPHostEntry = Dns.GetHostEntry(String.Empty);
-                    ipAdd = iPHostEntry.HostName;
+                    hostName = iPHostEntry.HostName;
                 }
                 catch (SocketException socketException)
                 {
@@ -1209,7 +1208,7 @@ namespace Obrotro.Cds.WorkstationAgent
                         "Error occured while getting the ip address of the local machine. Error : {0}",
                         socketException.Message);
                 }
-                return ipAdd;
+                return hostName;
             }
         }
 
@@ -1308,7 +1307,7 @@ namespace Obrotro.Cds.WorkstationAgent
         {
             get
             {
-                List<string> ret = new List<string>();
+                List<string> sessionIds = new List<string>();
                 // "Session.*" requires a dot after Session, so every key splits into at least two
                 // tokens and tokens[1] is the session id; "Session.12.State" gives "12". The list
                 // is not de-duplicated, so a session with several keys appears once per key.
@@ -1316,10 +1315,10 @@ namespace Obrotro.Cds.WorkstationAgent
                 foreach(string key in results.Keys)
                 {
                     string[] tokens = key.Split('.');
-                    ret.Add(tokens[1]);
+                    sessionIds.Add(tokens[1]);
                 }
 
-                return ret;
+                return sessionIds;
             }
         }
 
