@@ -170,7 +170,8 @@ namespace Obrotro.Cds.CdsUtilities
             {
                 m_interval = value;
                 // Any negative value becomes Timeout.Infinite (-1), which WaitOne treats as
-                // infinite; for example, -500 is stored as -1. A new value takes effect from the next wait.
+                // infinite; for example, -500 is stored as -1. A new value takes effect from the
+                // next wait.
                 if (m_interval < 0)
                 {
                     m_interval = Timeout.Infinite;
